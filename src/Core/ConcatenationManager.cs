@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using IxriTor.DOUGA.Domain;
 namespace IxriTor.DOUGA.Core
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UI;
 using System.IO;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;

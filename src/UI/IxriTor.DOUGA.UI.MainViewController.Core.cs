@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Video;
-using Ookii.Dialogs;
 using IxriTor.DOUGA.Core;
 
 namespace IxriTor.DOUGA.UI

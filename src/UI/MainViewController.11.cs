@@ -6,7 +6,6 @@ using System;
 using UnityEngine.Networking;
 using UnityEngine.Video;
 using System.Threading.Tasks;
-using Ookii.Dialogs;
 using System.Collections.Generic;
 using System.Linq;
 

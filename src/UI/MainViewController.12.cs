@@ -8,11 +8,8 @@ using UnityEngine.UIElements;
 using UnityEngine.Video;
 using UnityEngine.Networking;
 using System.Diagnostics;
-using SimpleFileHopper;
-using UnitySystemConsoleRedirector;
 using IxriTor.DOUGA.Core;
 using Debug = UnityEngine.Debug;
-using Ookii.Dialogs;
 using System.Diagnostics.CodeAnalysis;
 
 namespace IxriTor.DOUGA.UI {

@@ -5,15 +5,10 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Video;
-using Ookii.Dialogs;
-using Script;
 using IxriTor.DOUGA.Core;
-using System.Windows.Forms;
 using TextField = UnityEngine.UIElements.TextField;
 using Label = UnityEngine.UIElements.Label;
 using MouseButton = UnityEngine.UIElements.MouseButton;
-using IxriTor.DOUGA.Services;
-using IxriTor.DOUGA.Common;
 using File = System.IO.File;
 
 namespace IxriTor.DOUGA.UI

@@ -4,13 +4,10 @@ using UnityEngine.UIElements;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using Ookii.Dialogs;
 using System.Threading.Tasks;
 using IxriTor.DOUGA.Core;
-using IxriTor.DOUGA.FileHopper;
 using IxriTor.DOUGA.Data;
 using System.Linq;
-using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using Debug = UnityEngine.Debug;
@@ -20,7 +17,6 @@ namespace IxriTor.DOUGA.UI
 {
     public partial class MainViewController : MonoBehaviour
     {
-        [SerializeField] private bool _isLiteMode;
 
         /// <summary>
         /// Removes the item from the data list and its element from the tray independently, so a

@@ -63,7 +63,7 @@ namespace IxriTor.DOUGA.UI
             {
                 // Bookmarks reuse the media tree setup, so the list must be configured before
                 // RefreshBookmarkList fills it.
-                SetupMediaTreeView(_bookmarksTreeView);
+                ConfigureMediaTreeView(_bookmarksTreeView);
                 RefreshBookmarkList();
 
                 // Ensure it can fill available space

@@ -226,12 +226,12 @@ namespace IxriTor.DOUGA.UI
 
         public void UpdateAdjustTabVisibility(MediaType type)
         {
-            // MediaType.None counts as both visual and audio, so with nothing selected every
-            // adjustment slider stays visible.
-            bool isVisual = (type == MediaType.None || type == MediaType.Image);
-            bool isAudio = (type == MediaType.None || type == MediaType.Audio);
+            // MediaType.Video counts as both visual and audio, so a video keeps every adjustment
+            // slider.
+            bool isVisual = (type == MediaType.Video || type == MediaType.Image);
+            bool isAudio = (type == MediaType.Video || type == MediaType.Audio);
             // showOverlayOpacity differs from isVisual only for Audio, so it is false only for
-            // types other than None, Image and Audio; it governs the export button, not the
+            // types other than Video, Image and Audio; it governs the export button, not the
             // opacity slider.
             bool showOverlayOpacity = isVisual || (type == MediaType.Audio);
 

@@ -9,7 +9,6 @@ using System.IO;
 using UnityEngine.Video;
 using UnityEngine.Networking;
 using System.Collections;
-using Ookii.Dialogs; 
 namespace IxriTor.DOUGA.UI
 {
     public partial class MainViewController : MonoBehaviour
@@ -18,7 +17,7 @@ namespace IxriTor.DOUGA.UI
         private void ToggleLanguageAndReload()
         {
             // Flips between exactly two languages; any other current value moves to Japanese.
-            var nextLang = (LocalizationManager.CurrentLanguage == LangCode.JA) ? LangCode.EN : LangCode.JA;
+            var nextLang = (LocalizationManager.CurrentLanguage == LangCode.JP) ? LangCode.EN : LangCode.JP;
             LocalizationManager.SetLanguage(nextLang);
             LocalizationManager.ReloadData(); // データロード
             

@@ -2,19 +2,15 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Video;
 using IxriTor.DOUGA.Data;
-using IxriTor.DOUGA.Domain;
-using IxriTor.DOUGA.Managers;
 using IxriTor.DOUGA.Core;
 using System;
 using System.Collections.Generic;
 
 
-using IxriTor.DOUGA.Media;
 
 using Object = UnityEngine.Object;
 using Button = UnityEngine.UIElements.Button;
 
-using TextOverlay;
 
 namespace IxriTor.DOUGA.UI
 {

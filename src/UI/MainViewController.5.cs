@@ -2,16 +2,10 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 using IxriTor.DOUGA.Core;
-using IxriTor.DOUGA.Models;
 using UnityEngine.Video;
-using FileHopperByBeartail;
-using T3Framework.Runtime;
-using IxriTor.DOUGA.Interop;
-using Ookii.Dialogs;
 
 
 

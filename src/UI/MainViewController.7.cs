@@ -6,106 +6,17 @@ using System.Linq;
 using IxriTor.DOUGA.Core;
 using System.Threading.Tasks;
 
-using Ookii.Dialogs;
 
 namespace IxriTor.DOUGA.UI
 {
     public partial class MainViewController : MonoBehaviour
     {
-        private bool _isRefreshing;
 
         private void SetupTreeView()
         {
-            SetupMediaTreeView(_fileTreeView);
+            ConfigureMediaTreeView(_fileTreeView);
         }
 
-        private void SetupMediaTreeView(TreeView tv)
-        {
-            if (tv == null) return;
-
-            // Several rows can be selected at once. Bookmark deletion acts on every selected row,
-            // but the preview shows only the first one that resolves to media.
-            tv.selectionType = SelectionType.Multiple;
-            // Each row is built for the view mode current when the tree is set up. Changing the
-            // mode takes a new setup, because fixedItemHeight is also chosen only here.
-            tv.makeItem = () => { 
-                var element = new MediaListItem();
-                element.Initialize(_currentViewMode);
-                return element; 
-            };
-            
-            // Set TreeView itemHeight based on view mode
-            if (_currentViewMode == ListViewMode.LargeThumbnail) tv.fixedItemHeight = 100; 
-            else if (_currentViewMode == ListViewMode.SmallThumbnail) tv.fixedItemHeight = 44; 
-            else tv.fixedItemHeight = 22;
-            
-            // Rows are recycled, so the item and view mode must be rebound every time. Don't cache
-            // them in makeItem.
-            tv.bindItem = (element, index) => {
-                var item = tv.GetItemDataForIndex<MediaData>(index);
-                if (element is MediaListItem mli)
-                {
-                    mli.SetItem(item, _currentViewMode);
-                }
-            };
-
-            tv.selectionChanged += async (objs) => {
-                // Selected objects may not all resolve to media. Null results are skipped, and if
-                // none resolves the preview is cleared.
-                var firstData = objs.Select(o => ResolveMediaData(o, tv)).FirstOrDefault(x => x != null);
-                
-                if (firstData != null)
-                {
-                     // Must stay on main thread for UI binding and preview
-                     OnMediaSelected(firstData);
-                }
-                else
-                {
-                    if (PreviewInspectorManager.Instance != null)
-                        PreviewInspectorManager.Instance.ShowEmpty();
-                }
-            };
-            
-            // External drop is wired only on the file tree. The bookmarks tree gets its menu and
-            // Delete key instead.
-            if (tv == _fileTreeView)
-            {
-                SetupTreeViewExternalDrop();
-            }
-            
-            if (tv == _bookmarksTreeView)
-            {
-                tv.AddManipulator(new ContextualMenuManipulator(evt => 
-                {
-                    evt.menu.AppendAction("Remove from Bookmarks", (a) => 
-                    {
-                        DeleteSelectedBookmarks(_bookmarksTreeView);
-                    });
-                    
-                    evt.menu.AppendSeparator();
-                    
-                    evt.menu.AppendAction("View Mode: Extra Large", a => ChangeBookmarkViewMode(ListViewMode.ExtraLargeThumbnail));
-                    evt.menu.AppendAction("View Mode: Large", a => ChangeBookmarkViewMode(ListViewMode.LargeThumbnail));
-                    evt.menu.AppendAction("View Mode: Medium", a => ChangeBookmarkViewMode(ListViewMode.MediumThumbnail));
-                    evt.menu.AppendAction("View Mode: Small", a => ChangeBookmarkViewMode(ListViewMode.SmallThumbnail));
-                    evt.menu.AppendAction("View Mode: Detail", a => ChangeBookmarkViewMode(ListViewMode.Detail));
-                    evt.menu.AppendAction("View Mode: List", a => ChangeBookmarkViewMode(ListViewMode.List));
-                }));
-                
-                // Add KeyDown handler for Delete key
-                tv.RegisterCallback<KeyDownEvent>(evt => 
-                {
-                    // StopPropagation keeps the Delete key from reaching parent handlers after the
-                    // bookmarks have been removed.
-                    if (evt.keyCode == KeyCode.Delete)
-                    {
-                        DeleteSelectedBookmarks(_bookmarksTreeView);
-                        evt.StopPropagation();
-                    }
-                });
-            }
-        }
-        
         // Simplified deletion using selected items from TreeView
         private void DeleteSelectedBookmarks(TreeView tv)
         {

@@ -9,7 +9,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Video;
 using IxriTor.DOUGA.Data;
 using IxriTor.DOUGA.Core;
-using IxriTor.DOUGA.Utils;
 using Debug = UnityEngine.Debug;
 
 namespace IxriTor.DOUGA.UI

@@ -6,7 +6,6 @@ using UnityEngine.Video;
 using UnityEngine.UIElements;
 using System.Diagnostics;
 using Debug = UnityEngine.Debug;
-using TMPro;
 using IxriTor.DOUGA.Core;
 
 namespace IxriTor.DOUGA.UI

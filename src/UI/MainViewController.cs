@@ -56,8 +56,7 @@ namespace IxriTor.DOUGA.UI
         private VisualElement _mosaicInteractiveBorder;
         private VisualElement _mosaicResizeHandle;
 
-        private enum ListViewMode { Grid, List64, List }
-        private ListViewMode _currentViewMode = ListViewMode.Grid;
+        private ListViewMode _currentViewMode = ListViewMode.LargeThumbnail;
 
         // Side Panel Tabs
         private VisualElement _tabContentAdjust;
