@@ -212,7 +212,7 @@ namespace UnityEngine
                 {
                     foreach (var f in ty.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsNotSerialized) continue;
+                        if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) list.Insert(0, f);
                     }
                 }
