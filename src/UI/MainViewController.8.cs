@@ -762,7 +762,7 @@ namespace IxriTor.DOUGA.UI
             if (genAllBtn != null)
             {
                 genAllBtn.text = LocalizationManager.Get("Button_GenAllThumbs", "Create All Thumbnails");
-                genAllBtn.clicked += OnGenerateAllThumbnailsClicked;
+                genAllBtn.clicked += GenerateAllThumbnails;
             }
         }
 

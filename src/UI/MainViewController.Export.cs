@@ -150,6 +150,8 @@ namespace IxriTor.DOUGA.UI
                      duration += 0.5f; // Buffer
                      
                      recorder.StartRecording();
+                     // Played once, so a looping source (repeat on) stops at the clip's end.
+                     _audioPlayer.loop = false;
                      _audioPlayer.Play();
                      
                      float timer = 0f;
@@ -216,6 +218,7 @@ namespace IxriTor.DOUGA.UI
                      // The recorder is removed on every outcome, so each audio export attaches a
                      // fresh one.
                      if (recorder != null) Destroy(recorder);
+                     UpdateVideoLoopingState();
 
                      if (_isExporting)
                      {

@@ -253,6 +253,18 @@ namespace UnityEngine
             return ok;
         }
 
+        /// <summary>A mouse wheel turn over the element's centre (negative delta: away from the user).</summary>
+        public static bool Wheel(string name, float delta) => Act(name, e =>
+        {
+            using (var evt = WheelEvent.GetPooled())
+            {
+                evt.target = e;
+                evt.mousePosition = Center(e);
+                evt.delta = new Vector3(0, delta, 0);
+                e.SendEvent(evt);
+            }
+        });
+
         // ---- values, focus, keys ----
 
         /// <summary>Types into a field (focusing it first): TextField, Slider, SliderInt, Toggle, FloatField,
@@ -567,6 +579,11 @@ namespace UnityEngine
                         if (paths.Length > 1 && t.Skip(1).All(x => !x.Quoted) && (File.Exists(whole) || Directory.Exists(whole))) paths = new[] { whole };
                         Drop(paths);
                     }
+                    break;
+                case "wheel":
+                    if (!Need(2, "wheel NAME DELTA")) break;
+                    if (float.TryParse(t[n - 1].Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var wd)) Wheel(Span(line, t, 1, n - 2), wd);
+                    else Say($"not a number: {t[n - 1].Text}");
                     break;
                 case "wait":
                     if (!Need(1, "wait SECONDS")) break;
