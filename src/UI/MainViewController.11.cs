@@ -571,12 +571,10 @@ namespace IxriTor.DOUGA.UI
             UpdateBasicMetadataUI(media, meta, isSameMedia);
             UpdateImageConversionUI(media);
             
-            // Disable editing for Mixed Selection
+            // Mixed Selection: the name typed is the base name of a bulk rename (OnRenameClicked)
             bool isMultiSelect = _selectedMediaItems != null && _selectedMediaItems.Count > 1;
             if (_nameField != null) 
             {
-                _nameField.isReadOnly = isMultiSelect;
-                
                 // Visual feedback: Gray out text field in Mixed Mode
                 var innerTextField = _nameField.Q("unity-text-input");
                 if (innerTextField != null)
@@ -585,7 +583,6 @@ namespace IxriTor.DOUGA.UI
                 }
                 _nameField.style.backgroundColor = StyleKeyword.Null; // Outer container reset just in case
             }
-            if (_renameButton != null) _renameButton.SetEnabled(!isMultiSelect);
 
             // --- Visibility Logic ---
             if (_hueSlider != null && _hueSlider.parent != null)

@@ -448,8 +448,9 @@ namespace IxriTor.DOUGA.UI
             // dotted folder name such as "a.b" down to "a".
             if (_selectedMedia.Type == MediaType.Folder) originalNameBase = _selectedMedia.FileName;
 
-            // An empty input, or one equal to the current name, is a no-op with no message.
-            if (string.IsNullOrEmpty(input) || input == originalNameBase) return;
+            // An empty input, or one equal to the current name (as shown, or without its
+            // extension), is a no-op with no message.
+            if (string.IsNullOrEmpty(input) || input == originalNameBase || input == _selectedMedia.FileName) return;
             
             string oldPath = _selectedMedia.FilePath;
             string dir = Path.GetDirectoryName(oldPath);

@@ -159,9 +159,10 @@ namespace IxriTor.DOUGA.UI
                 }
             }
 
-            // The list is refreshed even when nothing was copied. The completion message appears
-            // only if at least one copy succeeded.
-            await RefreshList(targetDir);
+            // The list is refreshed (from the current root, which the drop does not change) even
+            // when nothing was copied. The completion message appears only if at least one copy
+            // succeeded.
+            await RefreshList(!string.IsNullOrEmpty(_currentRootPath) ? _currentRootPath : targetDir);
 
             if (lastImportedPath != null)
             {

@@ -203,6 +203,9 @@ namespace IxriTor.DOUGA.UI
                     // Metadata is written under the final path only; nothing shown here removes
                     // the entry kept under the original path.
                     if (meta != null) MetadataManager.Instance.SaveMetadata(finalPath, meta);
+                    // The selected items follow, as a single rename updates _selectedMedia.
+                    items[i].FilePath = finalPath;
+                    items[i].FileName = newName;
                 }
                 
                 // Show Completion Toast
