@@ -75,7 +75,6 @@ namespace IxriTor.DOUGA.Core
                     
                     // アプリケーション終了
                     Application.Quit();
-                    // Returning skips DontDestroyOnLoad for the copy that is quitting.
                     return;
                 }
                 else
@@ -90,8 +89,9 @@ namespace IxriTor.DOUGA.Core
                 UnityEngine.Debug.LogError($"[SingleInstance] Error creating mutex: {e.Message}");
             }
 
-            // シーンが変わっても維持
-            DontDestroyOnLoad(gameObject);
+            // This component shares the main view's GameObject (RequireComponent), so it is not
+            // kept across scene loads: a reload (F12) destroys it, releasing the mutex, and the
+            // rebuilt scene takes the mutex again.
         }
 
         void OnApplicationQuit()
