@@ -143,6 +143,7 @@ namespace UnityEngine
             Behaviours.Clear();
             Context.Clear();
             QuitRequested = false;
+            Application.QuitSource = new CancellationTokenSource();
         }
     }
 

@@ -68,9 +68,8 @@ namespace DOUGA.Tests
             Scene.Run("set SearchPngToggle false");
             Assert.DoesNotContain("pic.png", Scene.Dump("FileTreeView"));
             Assert.Contains("clip.mp4", Scene.Dump("FileTreeView"));
-            Scene.Start(root);
+            Scene.Restart(root);
             Assert.Contains("SearchPngToggle \"PNG\" = false", Scene.Dump("SearchArea"));
-            Scene.Run("set SearchPngToggle true");
         }
 
         [Fact]
@@ -85,7 +84,7 @@ namespace DOUGA.Tests
             Scene.Run("select FileTreeView clip.mp4 pic.png", "set TagsField both", "key Return", "set RatingSlider 4", "wait 0.8");
             Assert.Equal(2, File.ReadAllText(meta).Split("\"both\"").Length - 1);
 
-            Scene.Start(root);
+            Scene.Restart(root);
             Scene.Run("select FileTreeView pic.png");
             string panel = Scene.Dump("PropertiesPanel");
             Assert.Contains("TagsField \"Tags\" = both", panel);
@@ -184,9 +183,8 @@ namespace DOUGA.Tests
             Assert.NotEqual(first, second);
 
             Scene.Run("click SwitchLayoutButton");
-            Scene.Start(root);
+            Scene.Restart(root);
             Assert.StartsWith("TwoPaneSplitView MainSplitView\n  TwoPaneSplitView RightSplitView", Scene.Dump("MainSplitView").Replace("\r", ""));
-            Scene.Run("click SwitchLayoutButton");
 
             Scene.Run("click BookmarksFoldout");
             Assert.Contains("LibraryFoldout \"Library\" = closed", Scene.Dump("LibraryContent"));

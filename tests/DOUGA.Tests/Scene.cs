@@ -29,12 +29,19 @@ namespace DOUGA.Tests
             return done.Task.GetAwaiter().GetResult();
         }
 
-        /// <summary>A fresh scene on the given root (saved as RootPath, as a chosen root is).</summary>
-        public static void Start(string root, Action beforeStart = null) => On(() =>
+        /// <summary>A fresh scene on the given root (saved as RootPath, as a chosen root is), with no other settings.</summary>
+        public static void Start(string root, Action beforeStart = null) => Restart(root, () =>
+        {
+            PlayerPrefs.DeleteAll();
+            beforeStart?.Invoke();
+        });
+
+        /// <summary>Starts the program again, keeping its settings.</summary>
+        public static void Restart(string root, Action beforeStart = null) => On(() =>
         {
             PlayerLoop.Reset();
-            PlayerPrefs.SetString("RootPath", root);
             beforeStart?.Invoke();
+            PlayerPrefs.SetString("RootPath", root);
             Program.StartScene();
             return PlayerLoop.RunUntil(() => TextNow("StatusLabel").Any(char.IsDigit) && !TextNow("StatusLabel").Contains(": 0 "), 10);
         });
