@@ -250,6 +250,8 @@ namespace UnityEngine.UIElements
                     {
                         case "display": if (val == "none") e.style.display = DisplayStyle.None; else if (val == "flex") e.style.display = DisplayStyle.Flex; break;
                         case "flex-grow": e.style.flexGrow = F(val); break;
+                        case "width": e.style.width = F(val.Replace("px", "")); break;
+                        case "height": e.style.height = F(val.Replace("px", "")); break;
                     }
                 }
                 catch (FormatException) { }
