@@ -180,7 +180,8 @@ namespace UnityEngine.Video
 
         public void Play()
         {
-            if (isPrepared) { isPlaying = true; return; }
+            // As in Unity, playing again after the end of a clip that does not loop starts it over.
+            if (isPrepared) { if (_time >= length) _time = 0; isPlaying = true; return; }
             _playWhenPrepared = true;
             Prepare();
         }
