@@ -387,7 +387,7 @@ namespace UnityEngine
 
         public static void Quit() => PlayerLoop.RunOnMain(Application.Quit);
 
-        /// <summary>The shown tree (hidden subtrees left out), one line per element: Type name "text" = value.</summary>
+        /// <summary>The shown tree (hidden subtrees left out), one line per element: Type name "text" = value (tooltip).</summary>
         public static string Dump(string name = null)
         {
             var sb = new StringBuilder();
@@ -417,6 +417,7 @@ namespace UnityEngine
             if (value != null) sb.Append(" = ").Append(value.Replace("\n", "\\n"));
             if (!e.enabledSelf) sb.Append(" (disabled)");
             if (e.ClassListContains("unity-collection-view__item--selected")) sb.Append(" (selected)");
+            if (!string.IsNullOrEmpty(e.tooltip)) sb.Append(" (tooltip: ").Append(e.tooltip).Append(')');
             sb.AppendLine();
             foreach (var c in e.hierarchy.Children()) DumpInto(sb, c, depth + 1);
         }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using IxriTor.DOUGA.Player;
+using IxriTor.DOUGA.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -29,13 +30,14 @@ namespace DOUGA.Tests
             return done.Task.GetAwaiter().GetResult();
         }
 
-        /// <summary>A fresh scene on the given root (saved as RootPath, as a chosen root is).</summary>
-        public static void Start(string root, Action beforeStart = null) => On(() =>
+        /// <summary>A fresh scene on the given root (saved as RootPath, as a chosen root is); setup sets scene fields before its first frame.</summary>
+        public static void Start(string root, Action beforeStart = null, Action<MainViewController> setup = null) => On(() =>
         {
             PlayerLoop.Reset();
             PlayerPrefs.SetString("RootPath", root);
             beforeStart?.Invoke();
             Program.StartScene();
+            setup?.Invoke(UnityEngine.Object.FindObjectOfType<MainViewController>());
             return PlayerLoop.RunUntil(() => TextNow("StatusLabel").Any(char.IsDigit) && !TextNow("StatusLabel").Contains(": 0 "), 10);
         });
 
