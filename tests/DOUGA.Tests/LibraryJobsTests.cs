@@ -232,7 +232,7 @@ namespace DOUGA.Tests
                 Assert.Equal("ヘルプページをブラウザで開きます", Scene.Text("SystemMessageLabel"));
             }
             finally { Application.logMessageReceived -= grab; }
-            Assert.Contains(logs, m => m.Contains("explorer.exe"));
+            Assert.DoesNotContain(logs, m => m.Contains("Exception") || m.Contains("explorer.exe"));
             Assert.False(Scene.On(() => PlayerLoop.QuitRequested));
         }
     }

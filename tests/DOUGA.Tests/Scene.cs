@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using IxriTor.DOUGA.Player;
+using IxriTor.DOUGA.UI;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -29,20 +30,24 @@ namespace DOUGA.Tests
             return done.Task.GetAwaiter().GetResult();
         }
 
-        /// <summary>A fresh scene on the given root (saved as RootPath, as a chosen root is), with no other settings.</summary>
-        public static void Start(string root, Action beforeStart = null) => Restart(root, () =>
+        /// <summary>
+        /// A fresh scene on the given root (saved as RootPath, as a chosen root is), with no other settings;
+        /// setup sets scene fields before its first frame.
+        /// </summary>
+        public static void Start(string root, Action beforeStart = null, Action<MainViewController> setup = null) => Restart(root, () =>
         {
             PlayerPrefs.DeleteAll();
             beforeStart?.Invoke();
-        });
+        }, setup);
 
         /// <summary>Starts the program again, keeping its settings.</summary>
-        public static void Restart(string root, Action beforeStart = null) => On(() =>
+        public static void Restart(string root, Action beforeStart = null, Action<MainViewController> setup = null) => On(() =>
         {
             PlayerLoop.Reset();
             beforeStart?.Invoke();
             PlayerPrefs.SetString("RootPath", root);
             Program.StartScene();
+            setup?.Invoke(UnityEngine.Object.FindObjectOfType<MainViewController>());
             return PlayerLoop.RunUntil(() => TextNow("StatusLabel").Any(char.IsDigit) && !TextNow("StatusLabel").Contains(": 0 "), 10);
         });
 
