@@ -56,7 +56,7 @@ namespace DOUGA.Tests
             StartLibrary(dest);
             Scene.Run("rclick Clips", "click \"WebApp作成 (Export)\"");
 
-            Assert.True(Scene.WaitFor(() => ((Host.Find("SystemMessageLabel") as UnityEngine.UIElements.Label)?.text ?? "").Contains("WebApp出力完了")));
+            Assert.True(Scene.WaitFor(() => Scene.TextNow("SystemMessageLabel").Contains("WebApp出力完了")));
             string web = Path.Combine(dest, "AppWeb");
             Assert.True(File.Exists(Path.Combine(web, "Videos/Clips/a.mp4")));
             Assert.True(new FileInfo(Path.Combine(web, "Videos/Clips/Thumbnails/a.jpg")).Length > 0);

@@ -9,17 +9,7 @@ namespace DOUGA.Tests
     /// <summary>The media jobs, each driven by typed commands on media made with ffmpeg.</summary>
     public class MediaJobsTests
     {
-        private static string T(string name) => (Host.Find(name) as TextElement)?.text ?? "";
-
-        private static string Probe(string path, string entries = "format=duration")
-        {
-            using var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries {entries} -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
-            string s = p.StandardOutput.ReadToEnd().Trim();
-            p.WaitForExit();
-            return s;
-        }
-
-        private static double Seconds(string path) => double.Parse(Probe(path), CultureInfo.InvariantCulture);
+        private static string T(string name) => Scene.TextNow(name);
 
         private static bool Made(string path) => Scene.WaitFor(() => File.Exists(path) && new FileInfo(path).Length > 0);
 
@@ -93,7 +83,7 @@ namespace DOUGA.Tests
                 "click RangeButton", "set RangeSlider 0.5 1.5", "wheel PreviewContainer -1", "key F", "click ExportButton");
             string output = Path.Combine(root, "clip_processed.mp4");
             Assert.True(Made(output) && Scene.WaitFor(() => T("SystemMessageLabel") == "出力完了"));
-            Assert.InRange(Seconds(output), 0.9, 1.2);
+            Assert.InRange(TestEnv.Seconds(output), 0.9, 1.2);
 
             TestEnv.MakeClip(root, "long.mp4", 15, "640x480");
             Scene.Run("click RefreshButton", "select FileTreeView long.mp4", "wait 0.3", "rclick long.mp4", "click \"Export Proceeded Video\"", "wait 0.3");
@@ -110,8 +100,8 @@ namespace DOUGA.Tests
             Assert.Equal("分割位置が無効です", Scene.Text("SystemMessageLabel"));
             Scene.Run("set CutSlider 0.8", "click ExportButton");
             Assert.True(Scene.WaitFor(() => T("SystemMessageLabel") == "分割出力完了"));
-            Assert.Equal(0.8, Seconds(Path.Combine(root, "clip_1.mp4")), 1);
-            Assert.Equal(1.2, Seconds(Path.Combine(root, "clip_2.mp4")), 1);
+            Assert.Equal(0.8, TestEnv.Seconds(Path.Combine(root, "clip_1.mp4")), 1);
+            Assert.Equal(1.2, TestEnv.Seconds(Path.Combine(root, "clip_2.mp4")), 1);
         }
 
         [Fact]
@@ -123,7 +113,7 @@ namespace DOUGA.Tests
             Scene.Run("select FileTreeView tone.wav", "wait 0.3", "click ExportButton");
             string output = Path.Combine(root, "tone_processed.wav");
             Assert.True(Made(output));
-            Assert.Equal(1.0, Seconds(output), 1);
+            Assert.Equal(1.0, TestEnv.Seconds(output), 1);
         }
 
         [Fact]
@@ -141,7 +131,7 @@ namespace DOUGA.Tests
             Assert.True(Made(Path.Combine(root, "pic.jpg")));
             Scene.Run("rclick photo.jpg", "click 画像変換");
             Assert.True(Made(Path.Combine(root, "photo.png")));
-            Assert.Equal("64,48", Probe(Path.Combine(root, "photo.png"), "stream=width,height"));
+            Assert.Equal("64,48", TestEnv.Probe(Path.Combine(root, "photo.png"), "stream=width,height"));
         }
 
         [Fact]
@@ -152,7 +142,7 @@ namespace DOUGA.Tests
             Assert.True(Made(Path.Combine(root, "clip_norm.mp4")));
             Scene.Run("rclick clip.mp4", "click \"音声を削除 (-an)\"");
             string noAudio = Path.Combine(root, "clip_noaudio.mp4");
-            Assert.True(Made(noAudio) && Scene.WaitFor(() => Probe(noAudio, "stream=codec_type") == "video"));
+            Assert.True(Made(noAudio) && Scene.WaitFor(() => TestEnv.Probe(noAudio, "stream=codec_type") == "video"));
         }
 
         [Fact]

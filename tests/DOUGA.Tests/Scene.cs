@@ -66,7 +66,8 @@ namespace DOUGA.Tests
 
         public static string Text(string name) => On(() => TextNow(name));
 
-        private static string TextNow(string name) => (Host.Find(name) as TextElement)?.text ?? "";
+        /// <summary>An element's text, read on the calling (main) thread: for use inside On and WaitFor.</summary>
+        public static string TextNow(string name) => (Host.Find(name) as TextElement)?.text ?? "";
 
         public static string Dump(string name = null) => On(() => Host.Dump(name));
     }

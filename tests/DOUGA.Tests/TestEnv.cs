@@ -40,6 +40,17 @@ namespace DOUGA.Tests
             return path;
         }
 
+        /// <summary>What ffprobe says of the entries (CSV, trimmed).</summary>
+        public static string Probe(string path, string entries = "format=duration")
+        {
+            using var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries {entries} -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
+            string s = p.StandardOutput.ReadToEnd().Trim();
+            p.WaitForExit();
+            return s;
+        }
+
+        public static double Seconds(string path) => double.Parse(Probe(path), System.Globalization.CultureInfo.InvariantCulture);
+
         private static void Ffmpeg(string args)
         {
             using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + args) { RedirectStandardError = true })!;

@@ -135,7 +135,7 @@ namespace DOUGA.Tests
 
             string output = Path.Combine(root, "出力動画", "a_Combined.mp4");
             Assert.True(Scene.WaitFor(() => ValueNow("SystemMessageLabel") == "出力完了", 60));
-            Assert.InRange(Probe(output), 20.9, 21.1);
+            Assert.InRange(TestEnv.Seconds(output), 20.9, 21.1);
         }
 
         [Fact]
@@ -153,14 +153,6 @@ namespace DOUGA.Tests
             Assert.Equal(before, new FileInfo(Path.Combine(backup, "a.mp4")).Length);
             Assert.NotEqual(before, new FileInfo(Path.Combine(root, "a.mp4")).Length);
             Assert.True(File.Exists(Path.Combine(root, "e.mp4")));
-        }
-
-        private static double Probe(string path)
-        {
-            using var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true })!;
-            string s = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return double.Parse(s.Trim(), CultureInfo.InvariantCulture);
         }
     }
 }

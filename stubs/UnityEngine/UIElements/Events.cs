@@ -111,8 +111,19 @@ namespace UnityEngine.UIElements
         }
     }
 
+    /// <summary>The modifier keys held, shared by pointer and key events.</summary>
+    public abstract class ModifierEventBase<T> : EventBase<T> where T : ModifierEventBase<T>, new()
+    {
+        public EventModifiers modifiers { get; set; }
+        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
+        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
+        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
+        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
+        public bool actionKey => ctrlKey || commandKey;
+    }
+
     // ---- pointer events ----
-    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : ModifierEventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
         public int button { get; set; }
@@ -120,12 +131,6 @@ namespace UnityEngine.UIElements
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
         public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool actionKey => ctrlKey || commandKey;
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
@@ -147,16 +152,10 @@ namespace UnityEngine.UIElements
     }
 
     // ---- keyboard, focus, values, geometry ----
-    public sealed class KeyDownEvent : EventBase<KeyDownEvent>
+    public sealed class KeyDownEvent : ModifierEventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool actionKey => ctrlKey || commandKey;
     }
 
     public sealed class FocusOutEvent : EventBase<FocusOutEvent>
