@@ -85,7 +85,7 @@ namespace DOUGA.Tests
             Assert.True(Made(output) && Scene.WaitFor(() => T("SystemMessageLabel") == "出力完了"));
             Assert.InRange(TestEnv.Seconds(output), 0.9, 1.2);
 
-            TestEnv.MakeClip(root, "long.mp4", 15, "640x480");
+            TestEnv.MakeClip(root, "long.mp4", 40, "640x480"); // long enough to be cancelled on a fast machine
             Scene.Run("click RefreshButton", "select FileTreeView long.mp4", "wait 0.3", "rclick long.mp4", "click \"Export Proceeded Video\"", "wait 0.3");
             Assert.Matches(@"\d", Scene.Text("ExportProgressStatus"));
             Scene.Run("click ExportButton", "click Yes");

@@ -128,10 +128,11 @@ namespace DOUGA.Tests
             Scene.Run("click TabTimeline", "click ConcatButton");
             Assert.False(Directory.Exists(Path.Combine(root, "出力動画"))); // empty tray: only its warning
 
-            Scene.Run("dclick a.mp4", "dclick c.png", "click Bookmarks", "click c.png", "set DurationSlider 20", "click ConcatButton");
-            Assert.Contains("Concatenating...", Scene.Dump("ExportProgressOverlay"));
-            Scene.Run("click ConcatButton");
-            Assert.Contains("出力をキャンセルしますか？", Scene.Dump("ExportProgressOverlay"));
+            Scene.Run("dclick a.mp4", "dclick c.png", "click Bookmarks", "click c.png", "set DurationSlider 20");
+            // Both presses before a frame runs: a fast machine joins the tray within one command's frames.
+            string shown = Scene.On(() => Host.Click("ConcatButton") + Host.Dump("ExportProgressOverlay") + Host.Click("ConcatButton") + Host.Dump("ExportProgressOverlay"));
+            Assert.Contains("Concatenating...", shown);
+            Assert.Contains("出力をキャンセルしますか？", shown);
 
             string output = Path.Combine(root, "出力動画", "a_Combined.mp4");
             Assert.True(Scene.WaitFor(() => ValueNow("SystemMessageLabel") == "出力完了", 60));
