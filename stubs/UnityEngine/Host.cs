@@ -225,14 +225,8 @@ namespace UnityEngine
         public static bool Drag(string from, string to)
         {
             bool ok = false;
-            PlayerLoop.RunOnMain(() =>
+            Act(from, a => ok = Act(to, b =>
             {
-                var a = Find(from);
-                var b = Find(to);
-                if (a == null) { Say($"no element: {from}"); return; }
-                if (b == null) { Say($"no element: {to}"); return; }
-                if (!a.IsShown()) { Say($"not shown: {from}"); return; }
-                if (!b.IsShown()) { Say($"not shown: {to}"); return; }
                 Vector2 p0 = Center(a), p1 = Center(b);
                 // With no layout both points may coincide: the pointer still has to travel.
                 if ((p1 - p0).magnitude < 20f) p1 = p0 + new Vector2(0, 40);
@@ -248,8 +242,7 @@ namespace UnityEngine
                 }
                 SendPointer<PointerMoveEvent>(Captured(b), p1, -1, 1, 0);
                 SendPointer<PointerUpEvent>(Captured(b), p1, 0, 0, 1);
-                ok = true;
-            });
+            }, false), false);
             return ok;
         }
 

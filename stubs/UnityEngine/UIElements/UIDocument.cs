@@ -175,24 +175,8 @@ namespace UnityEngine.UIElements
                     if ((v = A(x, "max-length")) != null) tf.maxLength = int.Parse(v, CultureInfo.InvariantCulture);
                     if (value != null) tf.SetValueWithoutNotify(value);
                     break;
-                case Slider s:
-                    s.label = label;
-                    if ((v = A(x, "low-value")) != null) s.lowValue = F(v);
-                    if ((v = A(x, "high-value")) != null) s.highValue = F(v);
-                    if ((v = A(x, "page-size")) != null) s.pageSize = F(v);
-                    if ((v = A(x, "show-input-field")) != null) s.showInputField = B(v);
-                    if ((v = A(x, "direction")) != null) s.direction = Enum.Parse<SliderDirection>(v, true);
-                    if (value != null) s.SetValueWithoutNotify(F(value));
-                    break;
-                case SliderInt si:
-                    si.label = label;
-                    if ((v = A(x, "low-value")) != null) si.lowValue = (int)F(v);
-                    if ((v = A(x, "high-value")) != null) si.highValue = (int)F(v);
-                    if ((v = A(x, "page-size")) != null) si.pageSize = F(v);
-                    if ((v = A(x, "show-input-field")) != null) si.showInputField = B(v);
-                    if ((v = A(x, "direction")) != null) si.direction = Enum.Parse<SliderDirection>(v, true);
-                    if (value != null) si.SetValueWithoutNotify((int)F(value));
-                    break;
+                case Slider s: ApplySlider(s, x, f => f); break;
+                case SliderInt si: ApplySlider(si, x, f => (int)f); break;
                 case MinMaxSlider mm:
                     mm.label = label;
                     if ((v = A(x, "low-limit")) != null) mm.lowLimit = F(v);
@@ -234,6 +218,18 @@ namespace UnityEngine.UIElements
                     if ((v = A(x, "mode")) != null) scv.mode = Enum.Parse<ScrollViewMode>(v, true);
                     break;
             }
+        }
+
+        private static void ApplySlider<T>(BaseSlider<T> s, XElement x, Func<float, T> number) where T : IComparable<T>
+        {
+            string v;
+            s.label = A(x, "label");
+            if ((v = A(x, "low-value")) != null) s.lowValue = number(F(v));
+            if ((v = A(x, "high-value")) != null) s.highValue = number(F(v));
+            if ((v = A(x, "page-size")) != null) s.pageSize = F(v);
+            if ((v = A(x, "show-input-field")) != null) s.showInputField = B(v);
+            if ((v = A(x, "direction")) != null) s.direction = Enum.Parse<SliderDirection>(v, true);
+            if ((v = A(x, "value")) != null) s.SetValueWithoutNotify(number(F(v)));
         }
 
         private static void ApplyStyle(VisualElement e, string css)
