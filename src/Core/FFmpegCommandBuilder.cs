@@ -161,7 +161,9 @@ namespace IxriTor.DOUGA.Core
             // Mapping & Output-Specific Options
             if (isImageOutput)
             {
-                // Images need no extra mapping or codec options
+                // Images need no codec options; a filtered picture is mapped from the graph's
+                // output label, which would otherwise be left unconnected.
+                if (lastVideoLabel != "0:v") sb.Append($"-map \"{lastVideoLabel}\" ");
             }
             else if (isAudioOutput)
             {

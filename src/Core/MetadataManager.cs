@@ -150,8 +150,11 @@ namespace IxriTor.DOUGA.Core
             catch (Exception e)
             {
                 // A failed read or parse is logged, and the cache keeps only the entries added
-                // before the failure.
+                // before the failure. The file is kept aside as metadata.json.bak, since the next
+                // save rewrites it from this cache; if even that fails, this root is not saved.
                 UnityEngine.Debug.LogError($"[MetadataManager] Failed to load metadata: {e.Message}");
+                try { File.Copy(_savePath, _savePath + ".bak", true); }
+                catch (Exception) { _savePath = null; }
             }
         }
 
@@ -168,10 +171,11 @@ namespace IxriTor.DOUGA.Core
                 string relativeKey = absPath;
 
                 // Convert to relative path and normalize slashes
-                if (absPath.StartsWith(normalizedRoot))
+                if (absPath.StartsWith(normalizedRoot + "/"))
                 {
                     // Example: root "c:/lib" and entry "c:/lib/sub/a.mp4" give the key
-                    // "sub/a.mp4". Entries outside the root keep their full normalized path.
+                    // "sub/a.mp4". Entries outside the root, a sibling such as "c:/lib2" among
+                    // them, keep their full normalized path.
                     relativeKey = absPath.Substring(normalizedRoot.Length).TrimStart('/');
                 }
 

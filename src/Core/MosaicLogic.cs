@@ -102,6 +102,9 @@ namespace IxriTor.DOUGA.Core
                 
                 // 線形補間式
                 float duration = k2.Time - k1.Time;
+                // Keys at the same time have no span between them; their term would divide by
+                // zero and make the whole sum NaN.
+                if (duration <= 0) continue;
                 string interp = string.Format(CultureInfo.InvariantCulture, "{0} + ({1} - {2}) * (t - {3:F3}) / {4:F3}", 
                     FormatVal(v1, scaleTo), 
                     FormatVal(v2, scaleTo), 

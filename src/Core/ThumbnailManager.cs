@@ -12,6 +12,7 @@ namespace IxriTor.DOUGA.Core
         
         private ConcurrentDictionary<string, Texture2D> _cache = new ConcurrentDictionary<string, Texture2D>();
         private ConcurrentQueue<string> _queue = new ConcurrentQueue<string>();
+        private ConcurrentDictionary<string, Task<Texture2D>> _pending = new ConcurrentDictionary<string, Task<Texture2D>>();
         
         void Awake()
         {
@@ -32,7 +33,10 @@ namespace IxriTor.DOUGA.Core
             // one file are generated separately.
             if (_cache.TryGetValue(videoPath, out var tex)) return tex;
 
-            var t = await GenerateThumbnailInternalAsync(videoPath);
+            // A request for a path already being generated waits for that run, so two FFmpeg
+            // runs never write one file and none reads it half written.
+            var t = await _pending.GetOrAdd(videoPath, GenerateThumbnailInternalAsync);
+            _pending.TryRemove(videoPath, out _);
             // A failed generation returns null and is not cached, so the next call tries again.
             if (t != null)
             {

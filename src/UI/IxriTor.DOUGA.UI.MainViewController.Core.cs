@@ -226,7 +226,8 @@ namespace IxriTor.DOUGA.UI
 
             float time = _selectedMedia.Type == MediaType.Video && _videoPlayer != null ? (float)_videoPlayer.time : 0f;
 
-            // This assumes meta.effects exists; only the list inside it is created on demand.
+            // The effects block and the list inside it are created on demand.
+            if (meta.effects == null) meta.effects = new EffectSettings();
             if (meta.effects.MosaicKeyframes == null) meta.effects.MosaicKeyframes = new List<MosaicKeyframe>();
 
             // Remove existing keyframe at near this time
@@ -257,7 +258,7 @@ namespace IxriTor.DOUGA.UI
         {
             if (_selectedMedia == null) return;
             var meta = MetadataManager.Instance.GetMetadata(_selectedMedia.FilePath);
-            if (meta == null || meta.effects.MosaicKeyframes == null) return;
+            if (meta == null || meta.effects?.MosaicKeyframes == null) return;
 
             float time = _selectedMedia.Type == MediaType.Video && _videoPlayer != null ? (float)_videoPlayer.time : 0f;
 
@@ -291,7 +292,7 @@ namespace IxriTor.DOUGA.UI
         {
             if (_selectedMedia == null) return;
             var meta = MetadataManager.Instance.GetMetadata(_selectedMedia.FilePath);
-            if (meta == null || meta.effects.MosaicKeyframes == null || meta.effects.MosaicKeyframes.Count == 0) return;
+            if (meta == null || meta.effects?.MosaicKeyframes == null || meta.effects.MosaicKeyframes.Count == 0) return;
 
             float time = _selectedMedia.Type == MediaType.Video && _videoPlayer != null ? (float)_videoPlayer.time : 0f;
             MosaicKeyframe target = null;
@@ -580,12 +581,13 @@ namespace IxriTor.DOUGA.UI
         {
             if (_audioPlayer == null) return;
             _audioPlayer.Stop();
+            if (_audioPlayer.clip != null) Destroy(_audioPlayer.clip);
             _audioPlayer.clip = null;
             // The await yields to the frame loop, so another item may be selected before the clip
             // arrives; the check below drops a clip whose media is no longer the selection.
             AudioClip clip = await LoadAudioClipAsync(media.FilePath);
-            // A stale load is discarded here, which keeps a slow file from replacing audio the
-            // user has already moved past.
+            // A stale load is discarded (and destroyed) here, which keeps a slow file from
+            // replacing audio the user has already moved past.
             if (clip != null && _selectedMedia == media)
             {
                 _audioPlayer.clip = clip;
@@ -612,6 +614,7 @@ namespace IxriTor.DOUGA.UI
                 if (_isRangeEnabled) UpdateRangeSliderLimits();
                 UpdateCutUI();
             }
+            else if (clip != null) Destroy(clip);
         }
 
         private async Task<AudioClip> LoadAudioClipAsync(string path)

@@ -635,10 +635,10 @@ _systemMessageLabel.style.color = new StyleColor(new Color(0.8f, 0.8f, 0.8f));
                     string videoPath = videoPaths[i];
                     if (_exportDialog != null)
                     {
-                        // Progress here is a 0 to 1 fraction computed before each item. For
-                        // example, item index 2 of 5 shows 0.4.
+                        // Progress here is a percentage computed before each item, as the dialog
+                        // takes it. For example, item index 2 of 5 shows 40.
                         float prg = (float)i / total;
-                        _exportDialog.UpdateProgress(prg, string.Format("{0}/{1} : {2}", i, total, Path.GetFileName(videoPath)));
+                        _exportDialog.UpdateProgress(prg * 100f, string.Format("{0}/{1} : {2}", i, total, Path.GetFileName(videoPath)));
                     }
 
                     string videoFileName = Path.GetFileNameWithoutExtension(videoPath);

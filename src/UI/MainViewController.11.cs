@@ -110,8 +110,8 @@ namespace IxriTor.DOUGA.UI
                      height = 720;
                 }
 
-                // The temporary texture is released below only on the success path. An exception
-                // after this line leaves it, and the Texture2D, to the catch.
+                // The temporary texture is released below only on the success path; an exception
+                // while rendering leaves it, and the Texture2D, unreleased.
                 RenderTexture rt = RenderTexture.GetTemporary(width, height, 0);
                 vp.targetTexture = rt;
 
@@ -137,9 +137,10 @@ namespace IxriTor.DOUGA.UI
                 
                 // 5. Encode & Save
                 byte[] bytes = thumb.EncodeToJPG(90);
+                // The texture is destroyed once encoded, so a failed write does not leak it.
+                Destroy(thumb);
                 // An existing thumbnail at outputPath is overwritten.
                 File.WriteAllBytes(outputPath, bytes);
-                Destroy(thumb);
 
                 return true;
             }
@@ -230,8 +231,9 @@ namespace IxriTor.DOUGA.UI
 
                 File.WriteAllBytes(finalPath, bytes);
                 
-                // Cleanup
-                if (tex != _originalImageTexture) Destroy(tex);
+                // Cleanup: the texture leaves the cache before it is destroyed, so no later
+                // LoadTexture returns a destroyed texture.
+                if (tex != _originalImageTexture) { _textureCache.Remove(srcPath); Destroy(tex); }
 
                 ShowSystemMessage($"変換完了: {Path.GetFileName(finalPath)}", 3.0f);
                 
@@ -276,7 +278,14 @@ namespace IxriTor.DOUGA.UI
 
             // The search uses only the *.mp4 pattern and includes subfolders. Other video
             // extensions are not covered.
-            string[] allFiles = Directory.GetFiles(_currentRootPath, "*.mp4", SearchOption.AllDirectories);
+            string[] allFiles;
+            try { allFiles = Directory.GetFiles(_currentRootPath, "*.mp4", SearchOption.AllDirectories); }
+            catch (Exception e)
+            {
+                Debug.LogError($"[ThumbnailAll] Error: {e.Message}");
+                ShowSystemMessage("エラーが発生しました。", 3.0f);
+                return;
+            }
             if (allFiles.Length == 0)
             {
                 ShowSystemMessage("動画ファイルが見つかりません。", 3.0f);
@@ -305,13 +314,13 @@ namespace IxriTor.DOUGA.UI
                 {
                     string videoPath = allFiles[i];
                     // The progress value is i/total before the file is handled, so it reaches
-                    // (total-1)/total and never 1.0.
+                    // (total-1)/total and never 1.0; the dialog takes it as a percentage.
                     float progress = (float)i / total;
                     
                     // Update UI
                     if (_exportDialog != null)
                     {
-                         _exportDialog.UpdateProgress(progress, $"{i}/{total} : {Path.GetFileName(videoPath)}");
+                         _exportDialog.UpdateProgress(progress * 100f, $"{i}/{total} : {Path.GetFileName(videoPath)}");
                     }
 
                     // Perform Generation

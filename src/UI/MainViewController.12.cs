@@ -179,6 +179,7 @@ namespace IxriTor.DOUGA.UI {
             if (media.Type == MediaType.Image) {
                 if (_audioPlayer != null) {
                     _audioPlayer.Stop();
+                    if (_audioPlayer.clip != null) Destroy(_audioPlayer.clip);
                     _audioPlayer.clip = null;
                 }
                 // The loaded texture is kept as the original so later adjustments can start from
@@ -231,6 +232,7 @@ namespace IxriTor.DOUGA.UI {
                 }
                 if (_audioPlayer != null) {
                     _audioPlayer.Stop();
+                    if (_audioPlayer.clip != null) Destroy(_audioPlayer.clip);
                     _audioPlayer.clip = null;
                 }
                 _previewImage.image = null;
@@ -421,7 +423,7 @@ namespace IxriTor.DOUGA.UI {
             } else if (evt.button == 2 || evt.button == 1) { // Middle or Right Click (Reset)
                 // Reset only the overlay when the focused timeline item has one; otherwise reset
                 // the whole preview transform.
-                bool overlayOnly = (_currentTrayIndex >= 0 && _timelineItems[_currentTrayIndex].HasOverlay);
+                bool overlayOnly = (_currentTrayIndex >= 0 && _currentTrayIndex < _timelineItems.Count && _timelineItems[_currentTrayIndex].HasOverlay);
                 ResetTransform(overlayOnly);
                 evt.StopPropagation();
             }
@@ -435,7 +437,7 @@ namespace IxriTor.DOUGA.UI {
                 
                 // Dragging moves the focused item's overlay when it has one. Otherwise it moves
                 // the whole preview.
-                if (_currentTrayIndex >= 0 && _timelineItems[_currentTrayIndex].HasOverlay) {
+                if (_currentTrayIndex >= 0 && _currentTrayIndex < _timelineItems.Count && _timelineItems[_currentTrayIndex].HasOverlay) {
                     _timelineItems[_currentTrayIndex].OverlayPosition += delta;
                 } else {
                     _currentPosition += delta;

@@ -241,11 +241,11 @@ namespace IxriTor.DOUGA.UI
                     }
 
                     // The preview target is reallocated only when it is missing or its size
-                    // differs from the source. The old one is released first so the GPU memory is
-                    // not leaked on each change.
+                    // differs from the source. The old one is released and destroyed first so the
+                    // GPU memory and the object are not leaked on each change.
                     if (_previewRenderTexture == null || _previewRenderTexture.width != _videoRenderTexture.width || _previewRenderTexture.height != _videoRenderTexture.height)
                     {
-                        if (_previewRenderTexture != null) _previewRenderTexture.Release();
+                        if (_previewRenderTexture != null) { _previewRenderTexture.Release(); Destroy(_previewRenderTexture); }
                         _previewRenderTexture = new RenderTexture(_videoRenderTexture.width, _videoRenderTexture.height, 0);
                         _previewRenderTexture.Create();
                         WriteToLog($"Created PreviewRT: {_previewRenderTexture.width}x{_previewRenderTexture.height}");
@@ -275,7 +275,7 @@ namespace IxriTor.DOUGA.UI
                 {
                     if (_previewRenderTexture == null || _previewRenderTexture.width != _originalImageTexture.width || _previewRenderTexture.height != _originalImageTexture.height)
                     {
-                        if (_previewRenderTexture != null) _previewRenderTexture.Release();
+                        if (_previewRenderTexture != null) { _previewRenderTexture.Release(); Destroy(_previewRenderTexture); }
                         // The image target is created explicitly as ARGB32, while the video target
                         // uses the default format.
                         _previewRenderTexture = new RenderTexture(_originalImageTexture.width, _originalImageTexture.height, 0, RenderTextureFormat.ARGB32);

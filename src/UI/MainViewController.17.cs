@@ -302,14 +302,14 @@ namespace IxriTor.DOUGA.UI
                 btnRow.style.marginTop = 10;
                 btnRow.style.marginBottom = 5;
                 
-                // Insert the row into the layout where the Export button was
-                int exportIndex = adjustContent.IndexOf(_exportButton);
-                
                 // Remove buttons from current layout if they are in it
                 if (_resetEffectsButton != null && _resetEffectsButton.parent == adjustContent)
                 {
                     adjustContent.Remove(_resetEffectsButton);
                 }
+                // Insert the row into the layout where the Export button was. The index is taken
+                // after Reset is removed, since Reset may stand before Export.
+                int exportIndex = adjustContent.IndexOf(_exportButton);
                 // The row must be inserted only after Export is detached. Otherwise the index
                 // would point at Export itself.
                 adjustContent.Remove(_exportButton);
@@ -487,7 +487,7 @@ namespace IxriTor.DOUGA.UI
                 foreach (var t in allToggles)
                 {
                     // Check by label which is more robust across naming variations
-                    if (t.label != null && (t.label.Contains("Unified") || t.label.Contains("Unifield") || t.label.Contains("Universal") || t.text.Contains("Unified")))
+                    if (t.label != null && (t.label.Contains("Unified") || t.label.Contains("Unifield") || t.label.Contains("Universal") || (t.text != null && t.text.Contains("Unified"))))
                     {
                         Debug.Log($"[UI] Hiding Unified Encode Toggle: {t.name} (Label: {t.label})");
                         t.style.display = DisplayStyle.None;

@@ -435,8 +435,8 @@ namespace IxriTor.DOUGA.UI
         private void UpdateTrayItemVisualWhenDone(Task task, VisualElement droppedOn, TimelineItem tItem)
         {
             // UpdateTrayItemVisual runs once the task has finished, whether it completed, faulted
-            // or was cancelled.
-            task.ContinueWith(t => UpdateTrayItemVisual(droppedOn, tItem));
+            // or was cancelled, back on the main thread that owns the UI elements.
+            task.ContinueWith(t => UpdateTrayItemVisual(droppedOn, tItem), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private Task<bool> WaitForVideoPrepareAsync(VideoPlayer player)
@@ -444,8 +444,13 @@ namespace IxriTor.DOUGA.UI
             TaskCompletionSource<bool> tcsPrepare = new TaskCompletionSource<bool>();
             // The first of the two events to fire decides the result, and TrySetResult ignores any
             // later call. An error gives false.
-            player.prepareCompleted += source => tcsPrepare.TrySetResult(true);
-            player.errorReceived += (source, msg) => tcsPrepare.TrySetResult(false);
+            VideoPlayer.EventHandler onPrepared = source => tcsPrepare.TrySetResult(true);
+            VideoPlayer.ErrorEventHandler onError = (source, msg) => tcsPrepare.TrySetResult(false);
+            player.prepareCompleted += onPrepared;
+            player.errorReceived += onError;
+            // Both handlers leave the player once the result is set, so repeated waits do not
+            // pile up on it.
+            tcsPrepare.Task.ContinueWith(_ => { player.prepareCompleted -= onPrepared; player.errorReceived -= onError; }, TaskContinuationOptions.ExecuteSynchronously);
             return tcsPrepare.Task;
         }
     }

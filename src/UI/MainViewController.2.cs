@@ -148,12 +148,13 @@ namespace IxriTor.DOUGA.UI
                 byte[] fileData = File.ReadAllBytes(path);
                 // LoadImage は内部でリサイズ可能
                 UnityEngine.Texture2D tex = new UnityEngine.Texture2D(2, 2);
-                // A texture whose decode fails is neither cached nor returned.
+                // A texture whose decode fails is neither cached nor returned, but destroyed.
                 if (tex.LoadImage(fileData))
                 {
                     _textureCache[path] = tex;
                     return tex;
                 }
+                Destroy(tex);
             }
             catch (Exception e)
             {

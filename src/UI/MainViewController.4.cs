@@ -424,7 +424,9 @@ namespace IxriTor.DOUGA.UI
 
             if (_isTimelineMode)
             {
-                if (isPlaying)
+                // A live token means the next item is being prepared; that goes to the cancel
+                // branch below rather than to a pause or resume that would not stop it.
+                if (isPlaying && _cancellationTokenSource == null)
                 {
                     // The timeline branch uses the video player without a null check, unlike the
                     // single-item branch below.
@@ -433,7 +435,7 @@ namespace IxriTor.DOUGA.UI
                     _playPauseVisualOverrideExpiry = Time.time + 0.5f;
                     UpdatePlayPauseButtonVisual();
                 }
-                else if (_videoPlayer.isPaused)
+                else if (_videoPlayer.isPaused && _cancellationTokenSource == null)
                 {
                     _videoPlayer.Play();
                     _playPauseVisualOverride = true;

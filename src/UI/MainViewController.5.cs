@@ -857,6 +857,15 @@ namespace IxriTor.DOUGA.UI
                             _globalOverlayButton.style.backgroundColor = new StyleColor(_viewConfig.IconBackgroundColor);
                     }
                 }
+                else
+                {
+                    // A root without a Materials folder has no images either: same message and
+                    // roll-back.
+                    ShowSystemMessage(LocalizationManager.Get("Msg_OverlayMaterialsMissing", "Materials フォルダ内に画像(PNG/JPG)が見つかりません"), 3f);
+                    _isGlobalOverlayActive = false;
+                    if (_globalOverlayButton != null)
+                        _globalOverlayButton.style.backgroundColor = new StyleColor(_viewConfig.IconBackgroundColor);
+                }
             }
             else
             {

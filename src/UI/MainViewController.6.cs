@@ -111,7 +111,10 @@ namespace IxriTor.DOUGA.UI
                 if (hoverTarget != null) {
                     hoverTarget.style.borderTopColor = new StyleColor(Color.green); hoverTarget.style.borderTopWidth = 2; hoverTarget.style.borderBottomColor = new StyleColor(Color.green); hoverTarget.style.borderBottomWidth = 2;
                     hoverTarget.style.borderLeftColor = new StyleColor(Color.green); hoverTarget.style.borderLeftWidth = 2; hoverTarget.style.borderRightColor = new StyleColor(Color.green); hoverTarget.style.borderRightWidth = 2;
+                    // A tray item under the pointer takes the drop, so a folder target from an
+                    // earlier position over the tree is dropped.
                     if (_dragInsertionLine != null) _dragInsertionLine.style.display = DisplayStyle.None;
+                    _insertionTargetDir = null;
                 }
                 else if (_dragInsertionLine != null && _fileTreeView != null)
                 {

@@ -454,8 +454,10 @@ namespace IxriTor.DOUGA.UI
                 string sourceNorm = Path.GetFullPath(source.FilePath).TrimEnd(Path.DirectorySeparatorChar);
                 string targetNorm = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar);
 
-                // Check 1: 自身のディレクトリと同じなら無視 (Copy/Move working in place)
-                if (string.Equals(sourceNorm, targetNorm, StringComparison.OrdinalIgnoreCase))
+                // Check 1: 自身のディレクトリと同じなら無視 (Copy/Move working in place); a cut
+                // item pasted into its own folder stays where it is.
+                if (string.Equals(sourceNorm, targetNorm, StringComparison.OrdinalIgnoreCase) ||
+                    (_clipboardManager.IsCutMode && string.Equals(Path.GetDirectoryName(sourceNorm), targetNorm, StringComparison.OrdinalIgnoreCase)))
                     continue;
 
                 // Check 2: フォルダの再帰的コピー禁止 (自己のサブフォルダへのコピー)

@@ -177,8 +177,8 @@ namespace IxriTor.DOUGA.UI
             string newPath = System.IO.Path.Combine(parent, baseName);
             int counter = 1;
             // Picks the first free name: "New Folder", then "New Folder (1)", "New Folder (2)" and
-            // so on. Only folders are checked, so a file with the same name is not skipped.
-            while (System.IO.Directory.Exists(newPath))
+            // so on. A file with the same name takes the name too.
+            while (System.IO.Directory.Exists(newPath) || System.IO.File.Exists(newPath))
             {
                 newPath = System.IO.Path.Combine(parent, $"{baseName} ({counter++})");
             }
@@ -280,8 +280,8 @@ namespace IxriTor.DOUGA.UI
             // --- 再生・共通制御ショートカット ---
             HandlePlaybackShortcuts();
 
-            // Bで全体ブックマーク
-            if (Input.GetKeyDown(KeyCode.B))
+            // Bで全体ブックマーク (not while typing in a text field)
+            if (Input.GetKeyDown(KeyCode.B) && !IsTextFieldFocused())
             {
                 OnBookmarkClicked();
             }
@@ -390,8 +390,8 @@ namespace IxriTor.DOUGA.UI
                      || Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
             if (!ctrl) return;
 
-            // C and V are also playback keys. With Ctrl held, both the clipboard action and the
-            // overlay toggle can fire in the same frame unless a field has focus.
+            // C and V are also playback keys; with Ctrl held, the playback handler leaves them to
+            // the clipboard action.
             if (Input.GetKeyDown(KeyCode.C))
             {
                 HandleClipboardAction(isCut: false);
@@ -454,14 +454,18 @@ namespace IxriTor.DOUGA.UI
                 OnTimelineModeClicked();
             }
 
+            // Ctrl+C and Ctrl+V are the clipboard's, not these toggles.
+            bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
+                     || Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
+
             // C: 説明表示 (テキストオーバーレイ)
-            if (Input.GetKeyDown(KeyCode.C))
+            if (Input.GetKeyDown(KeyCode.C) && !ctrl)
             {
                 OnTextOverlayClicked();
             }
 
             // V: グローバルオーバーレイ
-            if (Input.GetKeyDown(KeyCode.V))
+            if (Input.GetKeyDown(KeyCode.V) && !ctrl)
             {
                 OnGlobalOverlayClicked();
             }

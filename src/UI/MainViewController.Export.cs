@@ -248,7 +248,7 @@ namespace IxriTor.DOUGA.UI
                 // Hue (FFmpeg: hue=h=Value)
                 if (_hueSlider != null && Mathf.Abs(_hueSlider.value) > 1.0f)
                 {
-                    builder.AddVideoFilter($"hue=h={_hueSlider.value}");
+                    builder.AddVideoFilter($"hue=h={_hueSlider.value.ToString(CultureInfo.InvariantCulture)}");
                 }
 
                 // Noise
@@ -419,7 +419,7 @@ namespace IxriTor.DOUGA.UI
                 if (_blurSlider != null && _blurSlider.value > EffectThreshold)
                 {
                     float radius = _blurSlider.value * MaxScale;
-                    builder.AddVideoFilter($"boxblur=luma_radius={radius:F2}:luma_power=1");
+                    builder.AddVideoFilter($"boxblur=luma_radius={radius.ToString("F2", CultureInfo.InvariantCulture)}:luma_power=1");
                 }
 
                 // Mirror
@@ -614,7 +614,7 @@ namespace IxriTor.DOUGA.UI
                 out1 = FileSystemService.GetUniqueFilePath(out1); // Unique path for Part 1
                 // Part 1 is re-encoded with libopenh264 at 4 Mbit/s and AAC audio, so it starts
                 // and ends at exactly the cut time.
-                string args1 = $"-y -i \"{inputFile}\" -t {splitTime} -c:v libopenh264 -b:v 4M -c:a aac \"{out1}\"";
+                string args1 = $"-y -i \"{inputFile}\" -t {splitTime.ToString(CultureInfo.InvariantCulture)} -c:v libopenh264 -b:v 4M -c:a aac \"{out1}\"";
                 
                 Debug.Log($"[Split] Part 1: {args1}");
                 await FFmpegWrapper.ExecuteAsync(args1, null, _cancellationTokenSource.Token, statusHandler);
@@ -625,7 +625,7 @@ namespace IxriTor.DOUGA.UI
                 // Part 2 covers the rest of the video: a 10 s video cut at 4 gives 6 s.
                 float remaining = duration - splitTime;
                 // -ss before -i seeks fast; the re-encode keeps the cut point exact.
-                string args2 = $"-y -ss {splitTime} -i \"{inputFile}\" -t {remaining} -c:v libopenh264 -b:v 4M -c:a aac \"{out2}\"";
+                string args2 = $"-y -ss {splitTime.ToString(CultureInfo.InvariantCulture)} -i \"{inputFile}\" -t {remaining.ToString(CultureInfo.InvariantCulture)} -c:v libopenh264 -b:v 4M -c:a aac \"{out2}\"";
                 
                 Debug.Log($"[Split] Part 2: {args2}");
                 // The parts run one after another. A cancel or failure in part 1 means part 2 is

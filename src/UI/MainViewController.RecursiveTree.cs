@@ -139,6 +139,7 @@ namespace IxriTor.DOUGA.UI
             List<string> tempPaths = new List<string>();
             List<string> extensions = new List<string>(); // Cache extensions
             List<string> originalPaths = new List<string>(); // Cache original paths (items list safety)
+            List<VideoMetadata> metas = new List<VideoMetadata>(); // Each file's own metadata, read before any is rewritten
             
             try
             {
@@ -174,16 +175,16 @@ namespace IxriTor.DOUGA.UI
                     string temp = Guid.NewGuid().ToString();
                     string tempPath = Path.Combine(dir, temp + ext);
                     
-                    // If a move fails partway, files already moved keep their temporary names; the
-                    // catch block only reports the error and refreshes, so they show up under the
-                    // temporary names.
+                    // If a move fails partway, the catch block moves the files back to their
+                    // original names before it reports the error and refreshes.
                     File.Move(item.FilePath, tempPath);
                     
-                    // The original path is recorded only after its move succeeds, so the three
-                    // lists stay index-aligned with the sorted items.
+                    // The original path is recorded only after its move succeeds, so the lists
+                    // stay index-aligned with the sorted items.
                     originalPaths.Add(item.FilePath);
                     tempPaths.Add(tempPath);
                     extensions.Add(ext);
+                    metas.Add(MetadataManager.Instance.GetMetadata(item.FilePath));
                 }
                 
                 // Phase 2: Rename to final
@@ -195,9 +196,10 @@ namespace IxriTor.DOUGA.UI
                     string newName = $"{baseName}{(i + 1):D3}{ext}";
                     string finalPath = Path.Combine(dir, newName);
                     
-                    // Metadata is read by the original path, because the temporary name has no
-                    // metadata of its own.
-                    VideoMetadata meta = MetadataManager.Instance.GetMetadata(origPath);
+                    // Metadata was read by the original path before any move, because the
+                    // temporary name has none and an earlier file's new name may be this one's
+                    // original name.
+                    VideoMetadata meta = metas[i];
                     
                     File.Move(tempPath, finalPath);
                     // Metadata is written under the final path only; nothing shown here removes
@@ -215,6 +217,19 @@ namespace IxriTor.DOUGA.UI
             }
             catch (Exception ex)
             {
+                // Roll back: files already at their new names go back to their temporary names,
+                // then every temporary name back to its original one.
+                for (int i = 0; i < tempPaths.Count; i++)
+                {
+                    if (!File.Exists(tempPaths[i]) && items[i].FilePath != originalPaths[i] && File.Exists(items[i].FilePath)) File.Move(items[i].FilePath, tempPaths[i]);
+                }
+                for (int i = 0; i < tempPaths.Count; i++)
+                {
+                    if (!File.Exists(tempPaths[i])) continue;
+                    File.Move(tempPaths[i], originalPaths[i]);
+                    items[i].FilePath = originalPaths[i];
+                    items[i].FileName = Path.GetFileName(originalPaths[i]);
+                }
                 Debug.LogError($"[BulkRename] Error: {ex.Message}");
                 ShowErrorDialog(string.Format(LocalizationManager.Get("Msg_RenameError", "エラーが発生しました。\n{0}"), ex.Message));
                 RefreshList(_currentRootPath);
@@ -308,6 +323,9 @@ namespace IxriTor.DOUGA.UI
             // the user confirms are not picked up.
             ShowConfirmationDialog(string.Format(LocalizationManager.Get("Msg_RenameConfirm", "'{0}' 内の {1} 件の{2}を連番にリネームしますか？"), Path.GetFileName(targetDir), files.Length, typeLabel), () =>
             {
+                var tempPaths = new List<string>();
+                var extensions = new List<string>();
+                var metas = new List<VideoMetadata>(); // Each file's own metadata, read before any is rewritten
                 try 
                 {
                     // --- 2-Phase Commit (Temp Strategy) ---
@@ -335,8 +353,6 @@ namespace IxriTor.DOUGA.UI
                      }
                     
                     // 1. Move all to unique temporary names to avoid collisions
-                    var tempPaths = new List<string>();
-                    var extensions = new List<string>();
 
                     foreach (var path in files)
                     {
@@ -349,6 +365,7 @@ namespace IxriTor.DOUGA.UI
                         
                         tempPaths.Add(tempPath);
                         extensions.Add(ext);
+                        metas.Add(MetadataManager.Instance.GetMetadata(path));
                     }
 
                     // 2. Move to final target names
@@ -360,9 +377,9 @@ namespace IxriTor.DOUGA.UI
                         string newName = (i + 1).ToString("D3") + ext;
                         string finalPath = Path.Combine(dir, newName);
                         
-                        // Also Move Metadata if exists
-                        string origPath = files[i];
-                        var meta = MetadataManager.Instance.GetMetadata(origPath);
+                        // Also Move Metadata if exists (read before any move, since an earlier
+                        // file's new name may be this one's original name)
+                        var meta = metas[i];
                         
                         FileSystemService.MoveFile(tempPath, finalPath);
                         
@@ -377,8 +394,20 @@ namespace IxriTor.DOUGA.UI
                 }
                 catch (Exception ex)
                 {
+                    // Roll back as RenameBulk does: new names back to temporary ones, then every
+                    // temporary name back to its original one; the list then shows the result.
+                    for (int i = 0; i < tempPaths.Count; i++)
+                    {
+                        string finalPath = Path.Combine(Path.GetDirectoryName(files[i]), (i + 1).ToString("D3") + extensions[i]);
+                        if (!File.Exists(tempPaths[i]) && finalPath != files[i] && File.Exists(finalPath)) FileSystemService.MoveFile(finalPath, tempPaths[i]);
+                    }
+                    for (int i = 0; i < tempPaths.Count; i++)
+                    {
+                        if (File.Exists(tempPaths[i])) FileSystemService.MoveFile(tempPaths[i], files[i]);
+                    }
                     Debug.LogError($"Rename failed: {ex.Message}");
                     ShowErrorDialog(string.Format(LocalizationManager.Get("Msg_RenameFailed", "リネームエラー: {0}"), ex.Message));
+                    if (!string.IsNullOrEmpty(_currentRootPath)) RefreshList(_currentRootPath);
                 }
             }); // End ShowConfirmationDialog callback
         }

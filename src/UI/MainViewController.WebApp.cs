@@ -113,8 +113,9 @@ namespace IxriTor.DOUGA.UI
                     string catName = kvp.Key;
                     var videoFiles = kvp.Value;
                     
-                    // Determine category source path (if it was root files, path is sourceRoot)
-                    string catSourcePath = Path.Combine(sourceRoot, catName);
+                    // Determine category source path: the folder its videos are in (a nested
+                    // category's name, "Parent - Sub", is no path)
+                    string catSourcePath = Path.GetDirectoryName(videoFiles[0]);
                     if (categories.Count == 1 && catName == Path.GetFileName(sourceRoot)) catSourcePath = sourceRoot; // Root files case simplified
 
                     // Dest Category Dir
@@ -218,7 +219,7 @@ namespace IxriTor.DOUGA.UI
                 string newJsContent = System.Text.RegularExpressions.Regex.Replace(
                     jsContent, 
                     @"const\s+videoLib\s*=\s*\[[\s\S]*?\];", 
-                    newVideoLibJson
+                    m => newVideoLibJson // an evaluator: '$' in notes or names is no substitution
                 );
 
                 string msgJsPath = Path.Combine(outputAppWeb, "Materials", "Messages.js");
@@ -312,7 +313,7 @@ namespace IxriTor.DOUGA.UI
             pages.forEach((page, index) => {
                 if (index >= allVideos.length) return;
                 const videoInfo = allVideos[index];
-                const videoTags = (tagData[videoInfo.file] || """").toLowerCase();
+                const videoTags = (tagData[videoInfo.file] || """").toLowerCase().split(',').map(t => t.trim());
                 
                 if (keyword === """" || videoTags.includes(keyword)) {
                     page.style.display = 'block';

@@ -352,7 +352,7 @@ namespace IxriTor.DOUGA.UI
                      _bookmarkButton.style.unityBackgroundImageTintColor = new StyleColor(new Color(1f, 0.84f, 0f));
                 }
                 
-                _bookmarkButton.style.backgroundColor = new StyleColor(_viewConfig.IconBackgroundColor);
+                _bookmarkButton.style.backgroundColor = new StyleColor(_viewConfig != null ? _viewConfig.IconBackgroundColor : new Color(0.2f, 0.2f, 0.2f));
                 _bookmarkButton.style.borderTopWidth = 0;
                 _bookmarkButton.style.borderBottomWidth = 0;
                 _bookmarkButton.style.borderLeftWidth = 0;
@@ -371,7 +371,7 @@ namespace IxriTor.DOUGA.UI
                     _bookmarkButton.style.unityBackgroundImageTintColor = new StyleColor(Color.white);
                 }
                 
-                _bookmarkButton.style.backgroundColor = new StyleColor(_viewConfig.IconBackgroundColor);
+                _bookmarkButton.style.backgroundColor = new StyleColor(_viewConfig != null ? _viewConfig.IconBackgroundColor : new Color(0.2f, 0.2f, 0.2f));
                 _bookmarkButton.style.borderTopWidth = 0;
                 _bookmarkButton.style.borderBottomWidth = 0;
                 _bookmarkButton.style.borderLeftWidth = 0;

@@ -25,6 +25,15 @@ namespace DOUGA.Tests
 
             Assert.True(File.Exists(Path.Combine(root, "metadata.json")));
             Assert.Equal(("note", 4, "cat"), (loaded.notes, loaded.rating, loaded.tags.Single()));
+
+            // An unreadable file is not erased by the next save: its entries are kept aside.
+            string broken = TestEnv.NewDir();
+            File.WriteAllText(Path.Combine(broken, "metadata.json"), "{\"items\": [ {\"key\": \"a.mp4\", ");
+            var third = new GameObject("mm").AddComponent<MetadataManager>();
+            third.SetRootPath(broken);
+            third.SaveMetadata(Path.Combine(broken, "b.mp4"), new VideoMetadata());
+            UnityEngine.Object.Destroy(third.gameObject);
+            Assert.Contains("\"a.mp4\"", File.ReadAllText(Path.Combine(broken, "metadata.json.bak")));
         }
 
         [Fact]
@@ -57,6 +66,12 @@ namespace DOUGA.Tests
             await FFmpegWrapper.ExecuteAsync(command);
 
             Assert.True((await FFmpegWrapper.ProbeMediaAsync(output)).HasVideo);
+
+            // An image output takes the filtered picture from the graph.
+            string image = TestEnv.MakeImage(dir, "in.png");
+            string flipped = Path.Combine(dir, "out.png");
+            await FFmpegWrapper.ExecuteAsync(new FFmpegCommandBuilder().SetInput(image).SetOutput(flipped).AddVideoFilter("hflip").Build());
+            Assert.Equal("64,48", TestEnv.Probe(flipped, "stream=width,height"));
         }
 
         [Fact]
@@ -86,6 +101,10 @@ namespace DOUGA.Tests
             Assert.Equal(
                 "(384 * lte(t, 2.000)) + (384 + (1152 - 384) * (t - 2.000) / 2.000) * gt(t, 2.000) * lte(t, 4.000) + (1152 * gt(t, 4.000))",
                 MosaicLogic.GenerateFFmpegExpression(keys, k => k.X, 10, 1920));
+
+            // Two keys at one time have no span to interpolate over (no division by zero).
+            keys.Add(new MosaicKeyframe { Time = 4, X = 0.8f });
+            Assert.DoesNotContain("/ 0.000", MosaicLogic.GenerateFFmpegExpression(keys, k => k.X, 10, 1920));
         }
 
         [Fact]

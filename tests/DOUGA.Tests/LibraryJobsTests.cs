@@ -97,6 +97,8 @@ namespace DOUGA.Tests
             string root = Lib(out _);
             string marks = Path.Combine(root, "bookmarks.json");
             Scene.Start(root);
+            Scene.Run("select FileTreeView pic.png", "focus NameField", "key B"); // typing B in a field bookmarks nothing
+            Assert.False(Has(marks, "pic.png"));
             Scene.Run("select FileTreeView clip.mp4", "click BookmarkButton", "select FileTreeView pic.png", "focus FileTreeView", "key B");
             Assert.True(Has(marks, "clip.mp4") && Has(marks, "pic.png"));
 
@@ -125,8 +127,21 @@ namespace DOUGA.Tests
             Assert.True(File.Exists(Path.Combine(root, "shot001.png")) && File.Exists(Path.Combine(root, "shot002.png")));
             Assert.DoesNotContain("Cancelled", Scene.Dump());
 
+            // A move that fails partway (a file gone) puts the files already moved back under their names.
+            Scene.Run("select FileTreeView shot001.png shot002.png");
+            File.Delete(Path.Combine(root, "shot002.png"));
+            Scene.Run("set NameField z", "click RenameButton", "wait 0.3");
+            Assert.True(File.Exists(Path.Combine(root, "shot001.png")));
+            Assert.Equal(new[] { "shot001.png" }, Directory.GetFiles(root, "*.png").Select(Path.GetFileName));
+            Scene.Run("click OK");
+
             TestEnv.MakeImage(sub, "b.png");
-            Scene.Run("click RefreshButton", "wait 0.3", "select FileTreeView sub", "rclick sub", "click \"連番リネーム (画像)\"", "click Yes", "wait 0.3");
+            TestEnv.MakeImage(sub, "c.png");
+            Scene.Run("click RefreshButton", "wait 0.3", "select FileTreeView sub", "rclick sub", "click \"連番リネーム (画像)\"");
+            File.Delete(Path.Combine(sub, "c.png"));
+            Scene.Run("click Yes", "wait 0.3");
+            Assert.Equal(new[] { "b.png", "photo.jpg" }, Directory.GetFiles(sub).Select(Path.GetFileName).Order());
+            Scene.Run("click OK", "rclick sub", "click \"連番リネーム (画像)\"", "click Yes", "wait 0.3");
             Assert.Equal(new[] { "001.png", "002.jpg" }, Directory.GetFiles(sub).Select(Path.GetFileName).Order());
             Scene.Run("key F4");
             Assert.Contains("件のすべてのファイル (001...)を連番にリネームしますか", Scene.Dump());

@@ -9,6 +9,14 @@ namespace DOUGA.Tests
     {
         private static string T(string name) => Scene.TextNow(name);
 
+        /// <summary>Sets the scene thread's culture; returns the one it had.</summary>
+        private static string SetCulture(string name) => Scene.On(() =>
+        {
+            string old = System.Globalization.CultureInfo.CurrentCulture.Name;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(name);
+            return old;
+        });
+
         private static bool Made(string path) => Scene.WaitFor(() => File.Exists(path) && new FileInfo(path).Length > 0);
 
         /// <summary>A root with a 2 s clip, selected and playing.</summary>
@@ -70,22 +78,37 @@ namespace DOUGA.Tests
             string meta = File.ReadAllText(Path.Combine(root, "metadata.json"));
             Assert.Contains("\"MosaicKeyframes\": []", meta);
             Assert.Contains("\"HueShift\": 0.0", meta);
+
+            // Stored metadata without an effects block still takes a keyframe.
+            File.WriteAllText(Path.Combine(root, "metadata.json"), "{\"items\": [{\"key\": \"clip.mp4\", \"data\": {\"notes\": \"n\", \"effects\": null}}]}");
+            Scene.Restart(root);
+            Scene.Run("select FileTreeView clip.mp4", "wait 0.3", "click PlayPauseButton", "click \"Add Keyframe\"");
+            Assert.StartsWith("Keyframe Set at", Scene.Text("SystemMessageLabel"));
+            Assert.Contains("\"Time\"", File.ReadAllText(Path.Combine(root, "metadata.json")));
         }
 
         [Fact]
         public void VideoExportWithEffectsRangeAndFrameThenCancel()
         {
             string root = StartOnClip();
-            Scene.Run("click PlayPauseButton", "set HueSlider 30", "set NoiseSlider 0.2", "set SaturationSlider 1.5",
-                "set BlurSlider 0.2", "set VignetteSlider 0.5", "set MirrorHSlider 1", "set MosaicSlider 0.5", "set MosaicXSlider 0.2",
-                "click RangeButton", "set RangeSlider 0.5 1.5", "wheel PreviewContainer -1", "key F", "click ExportButton");
-            string output = Path.Combine(root, "clip_processed.mp4");
-            Assert.True(Made(output) && Scene.WaitFor(() => T("SystemMessageLabel") == "出力完了"));
-            Assert.InRange(TestEnv.Seconds(output), 0.9, 1.2);
+            // Reset stands on the left of Export, in Export's place before the progress bar.
+            Assert.Equal(0, Scene.On(() => Host.Find("ExportGroup").IndexOf(Host.Find("ExportButton").parent)));
+            // A comma decimal separator does not reach the filters.
+            string culture = SetCulture("de-DE");
+            try
+            {
+                Scene.Run("click PlayPauseButton", "set HueSlider 30.5", "set NoiseSlider 0.2", "set SaturationSlider 1.5",
+                    "set BlurSlider 0.2", "set VignetteSlider 0.5", "set MirrorHSlider 1", "set MosaicSlider 0.5", "set MosaicXSlider 0.2",
+                    "click RangeButton", "set RangeSlider 0.5 1.5", "wheel PreviewContainer -1", "key F", "click ExportButton");
+                string output = Path.Combine(root, "clip_processed.mp4");
+                Assert.True(Made(output) && Scene.WaitFor(() => T("SystemMessageLabel") == "出力完了"));
+                Assert.InRange(TestEnv.Seconds(output), 0.9, 1.2);
+            }
+            finally { SetCulture(culture); }
 
             TestEnv.MakeClip(root, "long.mp4", 40, "640x480"); // long enough to be cancelled on a fast machine
-            Scene.Run("click RefreshButton", "select FileTreeView long.mp4", "wait 0.3", "rclick long.mp4", "click \"Export Proceeded Video\"", "wait 0.3");
-            Assert.Matches(@"\d", Scene.Text("ExportProgressStatus"));
+            Scene.Run("click RefreshButton", "select FileTreeView long.mp4", "wait 0.3", "rclick long.mp4", "click \"Export Proceeded Video\"");
+            Assert.True(Scene.WaitFor(() => T("ExportProgressStatus").Any(char.IsDigit), 5));
             Scene.Run("click ExportButton", "click Yes");
             Assert.True(Scene.WaitFor(() => T("SystemMessageLabel") == "出力がキャンセルされました", 5));
         }
@@ -96,8 +119,13 @@ namespace DOUGA.Tests
             string root = StartOnClip();
             Scene.Run("click RangeButton", "click CutButton", "set CutSlider 0.2", "click ExportButton");
             Assert.Equal("分割位置が無効です", Scene.Text("SystemMessageLabel"));
-            Scene.Run("set CutSlider 0.8", "click ExportButton");
-            Assert.True(Scene.WaitFor(() => T("SystemMessageLabel") == "分割出力完了"));
+            string culture = SetCulture("de-DE"); // times reach FFmpeg with a point
+            try
+            {
+                Scene.Run("set CutSlider 0.8", "click ExportButton");
+                Assert.True(Scene.WaitFor(() => T("SystemMessageLabel") == "分割出力完了"));
+            }
+            finally { SetCulture(culture); }
             Assert.Equal(0.8, TestEnv.Seconds(Path.Combine(root, "clip_1.mp4")), 1);
             Assert.Equal(1.2, TestEnv.Seconds(Path.Combine(root, "clip_2.mp4")), 1);
         }
