@@ -386,8 +386,7 @@ namespace IxriTor.DOUGA.UI
             }
 
             // Ctrl 押下チェック
-            bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
-                     || Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
+            bool ctrl = IsCtrlHeld();
             if (!ctrl) return;
 
             // C and V are also playback keys; with Ctrl held, the playback handler leaves them to
@@ -405,6 +404,9 @@ namespace IxriTor.DOUGA.UI
                 PasteFiles();
             }
         }
+
+        private static bool IsCtrlHeld() => Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
+                     || Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
 
         /// <summary>
         /// UI Toolkit の TextField / FloatField / IntegerField にフォーカスがあるか
@@ -455,8 +457,7 @@ namespace IxriTor.DOUGA.UI
             }
 
             // Ctrl+C and Ctrl+V are the clipboard's, not these toggles.
-            bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
-                     || Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand);
+            bool ctrl = IsCtrlHeld();
 
             // C: 説明表示 (テキストオーバーレイ)
             if (Input.GetKeyDown(KeyCode.C) && !ctrl)

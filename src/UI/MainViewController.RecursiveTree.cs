@@ -217,22 +217,34 @@ namespace IxriTor.DOUGA.UI
             }
             catch (Exception ex)
             {
-                // Roll back: files already at their new names go back to their temporary names,
-                // then every temporary name back to its original one.
+                RollBackRename(tempPaths, originalPaths, i => Path.Combine(dir, $"{baseName}{(i + 1):D3}{extensions[i]}"));
+                // The items follow their files back.
                 for (int i = 0; i < tempPaths.Count; i++)
                 {
-                    if (!File.Exists(tempPaths[i]) && items[i].FilePath != originalPaths[i] && File.Exists(items[i].FilePath)) File.Move(items[i].FilePath, tempPaths[i]);
-                }
-                for (int i = 0; i < tempPaths.Count; i++)
-                {
-                    if (!File.Exists(tempPaths[i])) continue;
-                    File.Move(tempPaths[i], originalPaths[i]);
                     items[i].FilePath = originalPaths[i];
                     items[i].FileName = Path.GetFileName(originalPaths[i]);
                 }
                 Debug.LogError($"[BulkRename] Error: {ex.Message}");
                 ShowErrorDialog(string.Format(LocalizationManager.Get("Msg_RenameError", "エラーが発生しました。\n{0}"), ex.Message));
                 RefreshList(_currentRootPath);
+            }
+        }
+
+        /// <summary>
+        /// Undoes a two-phase rename that failed partway: a file whose temporary name is gone has
+        /// reached its new name (finalPath of its index) and goes back to the temporary one, then
+        /// every temporary name goes back to its original one.
+        /// </summary>
+        private static void RollBackRename(List<string> tempPaths, IList<string> originalPaths, Func<int, string> finalPath)
+        {
+            for (int i = 0; i < tempPaths.Count; i++)
+            {
+                string final = finalPath(i);
+                if (!File.Exists(tempPaths[i]) && final != originalPaths[i] && File.Exists(final)) FileSystemService.MoveFile(final, tempPaths[i]);
+            }
+            for (int i = 0; i < tempPaths.Count; i++)
+            {
+                if (File.Exists(tempPaths[i])) FileSystemService.MoveFile(tempPaths[i], originalPaths[i]);
             }
         }
 
@@ -394,17 +406,7 @@ namespace IxriTor.DOUGA.UI
                 }
                 catch (Exception ex)
                 {
-                    // Roll back as RenameBulk does: new names back to temporary ones, then every
-                    // temporary name back to its original one; the list then shows the result.
-                    for (int i = 0; i < tempPaths.Count; i++)
-                    {
-                        string finalPath = Path.Combine(Path.GetDirectoryName(files[i]), (i + 1).ToString("D3") + extensions[i]);
-                        if (!File.Exists(tempPaths[i]) && finalPath != files[i] && File.Exists(finalPath)) FileSystemService.MoveFile(finalPath, tempPaths[i]);
-                    }
-                    for (int i = 0; i < tempPaths.Count; i++)
-                    {
-                        if (File.Exists(tempPaths[i])) FileSystemService.MoveFile(tempPaths[i], files[i]);
-                    }
+                    RollBackRename(tempPaths, files, i => Path.Combine(Path.GetDirectoryName(files[i]), (i + 1).ToString("D3") + extensions[i]));
                     Debug.LogError($"Rename failed: {ex.Message}");
                     ShowErrorDialog(string.Format(LocalizationManager.Get("Msg_RenameFailed", "リネームエラー: {0}"), ex.Message));
                     if (!string.IsNullOrEmpty(_currentRootPath)) RefreshList(_currentRootPath);
