@@ -11,7 +11,7 @@ namespace IxriTor.DOUGA.Core
     /// </summary>
     public class WindowsFolderBrowser
     {
-        // フラグ: <footnote href="https://learn.microsoft.com/en-us/windows/win32/api/shlobj_core/ns-shlobj_core-browseinfoa">公式ドキュメント</footnote>
+        // フラグ: 公式ドキュメント https://learn.microsoft.com/en-us/windows/win32/api/shlobj_core/ns-shlobj_core-browseinfoa
         private const uint BIF_RETURNONLYFSDIRS = 0x0001;
         private const uint BIF_NEWDIALOGSTYLE = 0x0040;
         private const uint BIF_EDITBOX = 0x0010;
