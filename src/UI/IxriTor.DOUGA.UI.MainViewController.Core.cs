@@ -80,7 +80,7 @@ namespace IxriTor.DOUGA.UI
                     metadata.effects.MosaicHeight = GetSliderValue(_mosaicHeightSlider, 0f);
                     // Saturation is neutral at 1, unlike the other effects, so its default is 1
                     // when the slider is missing.
-                    metadata.effects.Saturation = GetSliderValue(_saturationSlider, 1f);
+                    metadata.effects.Saturation = GetSliderValue(_saturationSlider, DefaultSaturation);
                     metadata.effects.Vignette = GetSliderValue(_vignetteSlider, 0f);
                     metadata.effects.Blur = GetSliderValue(_blurSlider, 0f);
                     metadata.effects.MirrorH = GetSliderValue(_mirrorHSlider, 0f);
@@ -125,7 +125,7 @@ namespace IxriTor.DOUGA.UI
             SetSliderValue(_hueSlider, 0f);
             SetSliderValue(_noiseSlider, 0f);
             SetSliderValue(_mosaicSlider, 0f);
-            SetSliderValue(_saturationSlider, 1f);
+            SetSliderValue(_saturationSlider, DefaultSaturation);
             SetSliderValue(_vignetteSlider, 0f);
             SetSliderValue(_blurSlider, 0f);
             SetSliderValue(_mirrorHSlider, 0f);
@@ -159,7 +159,7 @@ namespace IxriTor.DOUGA.UI
         private void SaveMetadataDeferred()
         {
             _isMetadataDirty = true;
-            _metadataSaveTimer = 0.5f;
+            _metadataSaveTimer = MetadataSaveDebounceTime;
         }
 
         /// <summary>
@@ -171,14 +171,14 @@ namespace IxriTor.DOUGA.UI
             if (_selectedMedia == null) return false;
 
             // Check UI sliders
-            if (_hueSlider != null && Mathf.Abs(_hueSlider.value) > 0.1f) return true;
+            if (_hueSlider != null && Mathf.Abs(_hueSlider.value) > HueEffectThreshold) return true;
             if (_noiseSlider != null && _noiseSlider.value > EffectThreshold) return true;
             if (_mosaicSlider != null && _mosaicSlider.value > EffectThreshold) return true;
-            if (_saturationSlider != null && Mathf.Abs(_saturationSlider.value - 1f) > EffectThreshold) return true;
+            if (_saturationSlider != null && Mathf.Abs(_saturationSlider.value - DefaultSaturation) > EffectThreshold) return true;
             if (_vignetteSlider != null && _vignetteSlider.value > EffectThreshold) return true;
             if (_blurSlider != null && _blurSlider.value > EffectThreshold) return true;
-            if (_mirrorHSlider != null && _mirrorHSlider.value > 0.5f) return true;
-            if (_mirrorVSlider != null && _mirrorVSlider.value > 0.5f) return true;
+            if (_mirrorHSlider != null && _mirrorHSlider.value > BooleanThreshold) return true;
+            if (_mirrorVSlider != null && _mirrorVSlider.value > BooleanThreshold) return true;
 
             // Check keyframes
             var meta = MetadataManager.Instance.GetMetadata(_selectedMedia.FilePath);

@@ -470,7 +470,7 @@ namespace IxriTor.DOUGA.UI
             _effectMaterial.SetFloat("_MosaicHeight", GetSliderValue(_mosaicHeightSlider, 0.0f));
 
             // Saturation (Default 1.0)
-            float sat = GetSliderValue(_saturationSlider, 1.0f);
+            float sat = GetSliderValue(_saturationSlider, DefaultSaturation);
             _effectMaterial.SetFloat("_Saturation", sat);
 
             // Vignette

@@ -92,10 +92,10 @@ namespace IxriTor.DOUGA.UI {
                         // Clear override if expired or if the value has reached the override position
                         float currentVP = _videoPlayer.length > 0 ? (float)(_videoPlayer.time / _videoPlayer.length) : 0f;
                         // The override is dropped once it has expired, or once the player's real
-                        // progress comes within EffectThreshold of it. Until then the slider holds
+                        // progress comes within 0.01 of it. Until then the slider holds
                         // the seek target instead of jumping back to the pre-seek time the player
                         // still reports.
-                        if (Time.time > _overrideExpiryTime || Mathf.Abs(currentVP - _overrideSliderValue.Value) < EffectThreshold) {
+                        if (Time.time > _overrideExpiryTime || Mathf.Abs(currentVP - _overrideSliderValue.Value) < 0.01f) {
                             _overrideSliderValue = null;
                         }
                     }
@@ -354,8 +354,8 @@ namespace IxriTor.DOUGA.UI {
             float newScale = oldScale * scaleRatio;
             
             // Limit scale
-            if (newScale < 0.1f) {
-                newScale = 0.1f;
+            if (newScale < MinScale) {
+                newScale = MinScale;
                 // The ratio is recomputed from the clamped scale so the position shift below
                 // matches the scale change that actually happened. Without this, zooming at the
                 // limit would still slide the image.
@@ -383,8 +383,8 @@ namespace IxriTor.DOUGA.UI {
             float newScale = oldScale * scaleRatio;
             
             // Limit scale
-            if (newScale < 0.1f) {
-                newScale = 0.1f;
+            if (newScale < MinScale) {
+                newScale = MinScale;
                 // Recompute the ratio after clamping so the overlay offset moves only as far as
                 // the scale really changed.
                 scaleRatio = newScale / oldScale;
@@ -573,9 +573,8 @@ namespace IxriTor.DOUGA.UI {
 
             _mosaicResizeHandle = new VisualElement();
             _mosaicResizeHandle.name = "MosaicResizeHandle";
-            // The handle is sized by MaxScale, the same constant that caps zoom.
-            _mosaicResizeHandle.style.width = MaxScale;
-            _mosaicResizeHandle.style.height = MaxScale;
+            _mosaicResizeHandle.style.width = 20;
+            _mosaicResizeHandle.style.height = 20;
             _mosaicResizeHandle.style.backgroundColor = Color.yellow;
             _mosaicResizeHandle.style.position = Position.Absolute;
             _mosaicResizeHandle.style.bottom = 0;

@@ -43,12 +43,12 @@ namespace IxriTor.DOUGA.UI
                 {
                     if (_clipboardManager.IsCutMode)
                     {
-                        element.style.backgroundColor = new StyleColor(new Color(1f, 0.5f, 0f, DoubleClickThreshold));
+                        element.style.backgroundColor = new StyleColor(new Color(1f, 0.5f, 0f, 0.3f));
                         element.style.opacity = 0.7f;
                     }
                     else
                     {
-                        element.style.backgroundColor = new StyleColor(new Color(0f, 1f, 1f, DoubleClickThreshold));
+                        element.style.backgroundColor = new StyleColor(new Color(0f, 1f, 1f, 0.3f));
                         element.style.opacity = 1f;
                     }
                 }

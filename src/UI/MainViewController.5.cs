@@ -124,11 +124,10 @@ namespace IxriTor.DOUGA.UI
         {
             if (_timelineModeButton == null) return;
 
-            // Highlight colour for toggled-on buttons. The red channel is the DoubleClickThreshold
-            // constant, and the same colour is used for repeat, text overlay, range and global
-            // overlay.
+            // Highlight colour for toggled-on buttons; the same colour is used for repeat, text
+            // overlay, range and global overlay.
             _timelineModeButton.style.backgroundColor = _isTimelineMode
-                ? new StyleColor(new Color(DoubleClickThreshold, 0.5f, 0.6f, 1.0f))
+                ? new StyleColor(new Color(0.3f, 0.5f, 0.6f, 1.0f))
                 : new StyleColor(_viewConfig.IconBackgroundColor);
         }
 
@@ -209,7 +208,7 @@ namespace IxriTor.DOUGA.UI
                 {
                     ApplyIcon(_repeatButton, _viewConfig.RepeatIcon);
                 }
-                _repeatButton.style.backgroundColor = new StyleColor(new Color(DoubleClickThreshold, 0.5f, 0.6f, 1.0f));
+                _repeatButton.style.backgroundColor = new StyleColor(new Color(0.3f, 0.5f, 0.6f, 1.0f));
                 _repeatButton.text = "";
             }
             else
@@ -306,7 +305,7 @@ namespace IxriTor.DOUGA.UI
             if (_textOverlayButton == null) return;
 
             _textOverlayButton.style.backgroundColor = _isTextOverlayVisible
-                ? new StyleColor(new Color(DoubleClickThreshold, 0.5f, 0.6f, 1.0f))
+                ? new StyleColor(new Color(0.3f, 0.5f, 0.6f, 1.0f))
                 : new StyleColor(_viewConfig.IconBackgroundColor);
         }
 
@@ -675,7 +674,7 @@ namespace IxriTor.DOUGA.UI
             if (_rangeButton != null)
             {
                 _rangeButton.style.backgroundColor = _isRangeEnabled 
-                    ? new StyleColor(new Color(DoubleClickThreshold, 0.5f, 0.6f, 1.0f)) 
+                    ? new StyleColor(new Color(0.3f, 0.5f, 0.6f, 1.0f)) 
                     : new StyleColor(_viewConfig.IconBackgroundColor);
             }
 
@@ -739,7 +738,7 @@ namespace IxriTor.DOUGA.UI
             if (_cutButton == null) return;
 
             _cutButton.style.backgroundColor = _isCutModeEnabled 
-                ? new StyleColor(new Color(0.8f, DoubleClickThreshold, DoubleClickThreshold, 1.0f)) 
+                ? new StyleColor(new Color(0.8f, 0.3f, 0.3f, 1.0f)) 
                 : new StyleColor(_viewConfig.IconBackgroundColor);
         }
 
@@ -805,7 +804,7 @@ namespace IxriTor.DOUGA.UI
             if (_globalOverlayButton != null)
             {
                 _globalOverlayButton.style.backgroundColor = active 
-                    ? new StyleColor(new Color(DoubleClickThreshold, 0.5f, 0.6f, 1.0f))
+                    ? new StyleColor(new Color(0.3f, 0.5f, 0.6f, 1.0f))
                     : new StyleColor(_viewConfig.IconBackgroundColor);
             }
 

@@ -146,7 +146,7 @@ namespace IxriTor.DOUGA.UI
                      float duration = _audioPlayer.clip.length;
                      // Playback time shrinks with pitch. A 10 s clip at pitch 2 plays for 5 s, and
                      // with the 0.5 s buffer the recording runs for up to 5.5 s.
-                     if (Mathf.Abs(_audioPlayer.pitch) > EffectThreshold) duration /= Mathf.Abs(_audioPlayer.pitch);
+                     if (Mathf.Abs(_audioPlayer.pitch) > 0.01f) duration /= Mathf.Abs(_audioPlayer.pitch);
                      duration += 0.5f; // Buffer
                      
                      recorder.StartRecording();
@@ -239,7 +239,7 @@ namespace IxriTor.DOUGA.UI
                     
                     // Trimming applies only when the range is longer than the threshold. The
                     // second argument is a duration, not an end time: start 2, end 7 gives 5 s.
-                    if (end > start + EffectThreshold) 
+                    if (end > start + 0.01f) 
                     {
                         builder.SetTimeRange(start, end - start);
                     }
@@ -407,9 +407,9 @@ namespace IxriTor.DOUGA.UI
                 }
 
                 // Saturation (FFmpeg: eq=saturation=Value)
-                if (_saturationSlider != null && Mathf.Abs(_saturationSlider.value - 1.0f) > EffectThreshold)
+                if (_saturationSlider != null && Mathf.Abs(_saturationSlider.value - DefaultSaturation) > EffectThreshold)
                 {
-                    float v = _saturationSlider != null ? _saturationSlider.value : 1.0f;
+                    float v = _saturationSlider != null ? _saturationSlider.value : DefaultSaturation;
                     // Invariant culture keeps "." as the decimal separator inside the filter
                     // string.
                     builder.AddVideoFilter("eq=saturation=" + v.ToString("F2", CultureInfo.InvariantCulture) + ":contrast=1.0");
@@ -418,13 +418,13 @@ namespace IxriTor.DOUGA.UI
                 // Blur
                 if (_blurSlider != null && _blurSlider.value > EffectThreshold)
                 {
-                    float radius = _blurSlider.value * MaxScale;
+                    float radius = _blurSlider.value * 20.0f;
                     builder.AddVideoFilter($"boxblur=luma_radius={radius.ToString("F2", CultureInfo.InvariantCulture)}:luma_power=1");
                 }
 
                 // Mirror
-                bool hFlip = _mirrorHSlider != null && _mirrorHSlider.value > 0.5f;
-                bool vFlip = _mirrorVSlider != null && _mirrorVSlider.value > 0.5f;
+                bool hFlip = _mirrorHSlider != null && _mirrorHSlider.value > BooleanThreshold;
+                bool vFlip = _mirrorVSlider != null && _mirrorVSlider.value > BooleanThreshold;
                 
                 if (hFlip) builder.AddVideoFilter("hflip");
                 if (vFlip) builder.AddVideoFilter("vflip");
