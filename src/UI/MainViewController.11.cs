@@ -420,7 +420,7 @@ namespace IxriTor.DOUGA.UI
             UpdateEffectMaterial();
             
             // 5. Clear Interactive Overlay
-            ((VisualElement)_previewImage).schedule.Execute(() => UpdateMosaicInteractiveUI());
+            _previewImage.schedule.Execute(() => UpdateMosaicInteractiveUI());
             UpdateSeekMarkers();
             
             // 6. Force Marker Update (Clear visual markers)

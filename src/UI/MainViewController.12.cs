@@ -43,7 +43,7 @@ namespace IxriTor.DOUGA.UI {
                 // Skip the update while the user drags the slider, and when the duration is zero,
                 // to avoid dividing by it.
                 if (_videoSeekSlider != null && !_isVideoSeekDragging && _totalImageDuration > 0) {
-                    float progress = Mathf.Clamp01((float)_currentImageTime / (float)_totalImageDuration);
+                    float progress = Mathf.Clamp01(_currentImageTime / _totalImageDuration);
                     _videoSeekSlider.SetValueWithoutNotify(progress);
                 }
                 return;
@@ -62,12 +62,12 @@ namespace IxriTor.DOUGA.UI {
                 }
 
                 if (_videoSeekSlider != null && !_isVideoSeekDragging && _audioPlayer.clip.length > 0) {
-                    float progress = (float)(_audioPlayer.time / _audioPlayer.clip.length);
+                    float progress = _audioPlayer.time / _audioPlayer.clip.length;
                     _videoSeekSlider.SetValueWithoutNotify(progress);
                 }
 
                 // 再生がトリガーされているのに、止まっていて、かつ終了位置近くにある場合のみ終了
-                if (_isAudioPlayTriggered && !_audioPlayer.isPlaying && Mathf.Abs((float)(_audioPlayer.time - _audioPlayer.clip.length)) < 0.1f) {
+                if (_isAudioPlayTriggered && !_audioPlayer.isPlaying && Mathf.Abs(_audioPlayer.time - _audioPlayer.clip.length) < 0.1f) {
                     _isAudioPlayTriggered = false;
                     OnVideoFinished(null); 
                 }

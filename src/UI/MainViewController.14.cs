@@ -475,8 +475,7 @@ namespace IxriTor.DOUGA.UI
 
                 foreach (var file in files)
                 {
-                    MediaData mData = new MediaData(file);
-                    AddToTray(mData, true);
+                    AddToTray(new MediaData(file), true);
                     added++;
                 }
             } catch (Exception ex) {
@@ -516,9 +515,8 @@ namespace IxriTor.DOUGA.UI
                 int count = 0;
                 foreach (var file in files)
                 {
-                    var media = new MediaData(file);
                     // No tab switch per item; playback starts once all files are added.
-                    AddToTray(media, false);
+                    AddToTray(new MediaData(file), false);
                     count++;
                 }
 

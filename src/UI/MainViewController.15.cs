@@ -365,8 +365,7 @@ namespace IxriTor.DOUGA.UI
                     // Handle Audio
                     if (item.AudioMedia != null && _audioPlayer != null)
                     {
-                        string audioPath = item.AudioMedia.FilePath;
-                        var clip = await LoadAudioClipAsync(audioPath);
+                        var clip = await LoadAudioClipAsync(item.AudioMedia.FilePath);
                         if (clip != null)
                         {
                             _audioPlayer.clip = clip;
@@ -554,7 +553,7 @@ namespace IxriTor.DOUGA.UI
                  
                  if (texW > 0 && texH > 0 && containerW > 0 && containerH > 0)
                  {
-                     float videoAspect = (float)texW / texH;
+                     float videoAspect = texW / texH;
                      float containerAspect = containerW / containerH;
                      
                      if (videoAspect > containerAspect)
@@ -648,8 +647,7 @@ namespace IxriTor.DOUGA.UI
                            if (_isTimelineMode && i == _currentTrayIndex)
                            {
                                // Yellow highlight
-                               Color hlColor = new Color(1f, 1f, 0f); // Pure Yellow
-                               mainLabel.style.color = hlColor;
+                               mainLabel.style.color = new Color(1f, 1f, 0f); // Pure Yellow
                                child.style.borderTopWidth = 2; child.style.borderBottomWidth = 2;
                                child.style.borderLeftWidth = 2; child.style.borderRightWidth = 2;
                                child.style.borderTopColor = Color.yellow;

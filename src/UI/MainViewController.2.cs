@@ -296,8 +296,7 @@ namespace IxriTor.DOUGA.UI
             // the new last-clicked one.
             if (selectedMedia == null && list.Count > 0)
             {
-                var last = list.Last();
-                selectedMedia = ResolveMediaData(last, source);
+                selectedMedia = ResolveMediaData(list.Last(), source);
                 if (selectedMedia != null)
                 {
                     _lastClickedMedia = selectedMedia;

@@ -386,8 +386,7 @@ namespace IxriTor.DOUGA.UI
             }
 
             // Ctrl 押下チェック
-            bool ctrl = IsCtrlHeld();
-            if (!ctrl) return;
+            if (!IsCtrlHeld()) return;
 
             // C and V are also playback keys; with Ctrl held, the playback handler leaves them to
             // the clipboard action.

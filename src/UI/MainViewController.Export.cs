@@ -309,7 +309,6 @@ namespace IxriTor.DOUGA.UI
                         string baseScale = $"scale=iw*{scaleFactor.ToString("F4", CultureInfo.InvariantCulture)}:-1:flags=neighbor,scale={videoW}:{videoH}:flags=neighbor";
                         
                         // Full overlay with masking via alpha merge and per-frame scale evaluation
-                        string baseString = baseScale;
                             
                             // A white box, resized every frame by the keyframe expressions and
                             // placed on black, forms an alpha mask. alphamerge keeps the mosaic
@@ -317,7 +316,7 @@ namespace IxriTor.DOUGA.UI
                             // frame.
                             string filter = 
                                 "split=4[orig][to_mosaic][mask_bg][mask_fg];" + // 1. Input Split
-                                "[to_mosaic]" + baseString + "[mosaic_full];" + // 2. Mosaic Image (Full Frame)
+                                "[to_mosaic]" + baseScale + "[mosaic_full];" + // 2. Mosaic Image (Full Frame)
                                 "[mask_bg]drawbox=x=0:y=0:w=iw:h=ih:color=black:t=fill[mask_bg_black];" + // 3. Black BG
                                 "[mask_fg]drawbox=x=0:y=0:w=iw:h=ih:color=white:t=fill,scale=w='" + wExpr + "':h='" + hExpr + "':eval=frame[mask_fg_scaled];" + // 4. White FG (Scaled)
                                 "[mask_bg_black][mask_fg_scaled]overlay=x='" + xExpr + "':y='" + yExpr + "':eval=frame[mask];" + // 5. Mask

@@ -172,8 +172,7 @@ namespace IxriTor.DOUGA.UI
                 foreach (var item in items)
                 {
                     string ext = Path.GetExtension(item.FilePath);
-                    string temp = Guid.NewGuid().ToString();
-                    string tempPath = Path.Combine(dir, temp + ext);
+                    string tempPath = Path.Combine(dir, Guid.NewGuid().ToString() + ext);
                     
                     // If a move fails partway, the catch block moves the files back to their
                     // original names before it reports the error and refreshes.
@@ -191,7 +190,6 @@ namespace IxriTor.DOUGA.UI
                 for (int i = 0; i < total; i++)
                 {
                     string tempPath = tempPaths[i];
-                    string origPath = originalPaths[i];
                     string ext = extensions[i];
                     string newName = $"{baseName}{(i + 1):D3}{ext}";
                     string finalPath = Path.Combine(dir, newName);

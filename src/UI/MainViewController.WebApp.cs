@@ -185,7 +185,7 @@ namespace IxriTor.DOUGA.UI
                         });
                         
                         processed++;
-                        float prog = (float)processed / (float)totalItems;
+                        float prog = (float)processed / totalItems;
                         if (_exportDialog != null) _exportDialog.UpdateProgress(prog * 100, $"Processing: {catName}/{fName}");
                     }
 
@@ -435,11 +435,7 @@ namespace IxriTor.DOUGA.UI
                  var itemLines = new System.Collections.Generic.List<string>();
                  foreach (var item in items)
                  {
-                     string f = item.f;
-                     string m = item.m;
-                     string u = item.u;
-                     string t = item.t;
-                     itemLines.Add($"            {{ f: \"{EscapeJs(f)}\", m: \"{EscapeJs(m)}\", u: \"{EscapeJs(u)}\", t: \"{EscapeJs(t)}\" }}");
+                     itemLines.Add($"            {{ f: \"{EscapeJs(item.f)}\", m: \"{EscapeJs(item.m)}\", u: \"{EscapeJs(item.u)}\", t: \"{EscapeJs(item.t)}\" }}");
                  }
                  sb.AppendLine(string.Join(",\n", itemLines));
                  
