@@ -463,10 +463,10 @@ _systemMessageLabel.style.color = new StyleColor(new Color(0.8f, 0.8f, 0.8f));
                     CopyDirectory(sourcePath, streamingAssetsPath);
                 });
 
-                // [Step 2] メタデータのエクスポート
+                // メタデータのエクスポート
                 MetadataManager.Instance.ExportMetadata(sourcePath, streamingAssetsPath);
 
-                // [Step 3] StreamingAssets の外側にある ad フォルダを丸ごとコピー
+                // StreamingAssets の外側にある ad フォルダを丸ごとコピー
                 string targetStreamingAssetsParentPath = Path.GetDirectoryName(streamingAssetsPath);
                 if (!string.IsNullOrEmpty(targetStreamingAssetsParentPath))
                 {

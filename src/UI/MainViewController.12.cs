@@ -370,12 +370,12 @@ namespace IxriTor.DOUGA.UI {
             
             // Keep mouse point in focus
             Vector2 imgInitPos = new Vector2(_previewImage.layout.x, _previewImage.layout.y);
-            Vector2 oldMouseRel = (imgInitPos + _currentPosition);
+            Vector2 imageOrigin = (imgInitPos + _currentPosition);
             // Zoom about the cursor: the image's on-screen origin is layout position plus pan, and
             // the cursor-to-origin vector is scaled by the clamped ratio, so the point under the
             // cursor stays put. E.g. cursor at 100, origin at 0, ratio 1.1 gives an origin of -10,
             // and the pixel that was under the cursor is still under it.
-            _currentPosition = mousePos - (mousePos - oldMouseRel) * scaleRatio - imgInitPos;
+            _currentPosition = mousePos - (mousePos - imageOrigin) * scaleRatio - imgInitPos;
         }
 
         private void ApplyZoomToOverlay(TimelineItem item, float scaleRatio, Vector2 mousePos) {

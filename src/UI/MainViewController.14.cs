@@ -326,7 +326,7 @@ namespace IxriTor.DOUGA.UI
                 // We need to ensure the parent accepts the drop if children don't.
                 content.pickingMode = PickingMode.Position; 
                 
-                // V10.2 GEOMETRY MODE: No callback registration needed.
+                // GEOMETRY MODE: No callback registration needed.
                 // We will scan the tree structure on DragPerform.
                 UnityEngine.Debug.Log($"[D&D] SetupWorkTray Configured. Target: {content.name}, Layout: {content.layout}");
             }

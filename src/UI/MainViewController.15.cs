@@ -271,7 +271,7 @@ namespace IxriTor.DOUGA.UI
 
             var label = new Label();
             // UpdateTrayVisuals looks the label up by this name, so a rename breaks the highlight.
-            label.name = "main-label"; // Added name for Q
+            label.name = "main-label";
             label.text = media != null ? media.FileName : LocalizationManager.Get("Label_Empty", "Empty");
             label.style.fontSize = 9;
             label.style.overflow = Overflow.Hidden;

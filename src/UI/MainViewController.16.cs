@@ -111,14 +111,14 @@ namespace IxriTor.DOUGA.UI
                         float w_pixel = h_pixel * imgAspectRatio; // 画像本来の比率を維持
 
                         // 3. 座標計算 (左上からの絶対座標)
-                        float currentX = sourceItem.OverlayPosition.x * scaleFactor;
-                        float currentY = sourceItem.OverlayPosition.y * scaleFactor;
+                        float offsetX = sourceItem.OverlayPosition.x * scaleFactor;
+                        float offsetY = sourceItem.OverlayPosition.y * scaleFactor;
 
                         // Overlay position is an offset from the frame centre, scaled to video
                         // pixels. Example: a 1920x1080 target, position (100, -50) and scaleFactor
                         // 2 give a centre of (1160, 440).
-                        float realX = (targetW / 2.0f) + currentX;
-                        float realY = (targetH / 2.0f) + currentY;
+                        float realX = (targetW / 2.0f) + offsetX;
+                        float realY = (targetH / 2.0f) + offsetY;
 
                         // FFmpeg's overlay takes the top-left corner, so half the scaled image
                         // size is subtracted from the centre. The cast truncates toward zero, and

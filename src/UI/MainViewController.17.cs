@@ -415,7 +415,7 @@ namespace IxriTor.DOUGA.UI
 
             SetupWorkTray();
 
-            // 2. Timeline Tab Bottom Buttons
+            // Timeline Tab Bottom Buttons
             // Create a bottom toolbar for Add Folder, Clear Items, Concat
             var bottomBtnContainer = new VisualElement();
             bottomBtnContainer.name = "BottomButtonContainer";

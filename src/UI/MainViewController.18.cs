@@ -230,10 +230,9 @@ namespace IxriTor.DOUGA.UI
             // slider.
             bool isVisual = (type == MediaType.Video || type == MediaType.Image);
             bool isAudio = (type == MediaType.Video || type == MediaType.Audio);
-            // showOverlayOpacity differs from isVisual only for Audio, so it is false only for
-            // types other than Video, Image and Audio; it governs the export button, not the
-            // opacity slider.
-            bool showOverlayOpacity = isVisual || (type == MediaType.Audio);
+            // showExportButton differs from isVisual only for Audio, so it is false only for
+            // types other than Video, Image and Audio.
+            bool showExportButton = isVisual || (type == MediaType.Audio);
 
             DisplayStyle visualStyle = isVisual ? DisplayStyle.Flex : DisplayStyle.None;
             if (_hueSlider != null) _hueSlider.style.display = visualStyle;
@@ -264,7 +263,7 @@ namespace IxriTor.DOUGA.UI
             // The button label falls through to the video text for every type other than Image and
             // Audio, including None.
             if (_exportButton != null) {
-                _exportButton.style.display = showOverlayOpacity ? DisplayStyle.Flex : DisplayStyle.None;
+                _exportButton.style.display = showExportButton ? DisplayStyle.Flex : DisplayStyle.None;
                 if (type == MediaType.Image) _exportButton.text = Core.LocalizationManager.Get("Button_Snapshot", "スナップショット");
                 else if (type == MediaType.Audio) _exportButton.text = Core.LocalizationManager.Get("Button_ExportAudio", "音声をエクスポート");
                 else _exportButton.text = Core.LocalizationManager.Get("Button_ExportVideo", "動画をエクスポート");

@@ -27,8 +27,8 @@ namespace IxriTor.DOUGA.UI
             
             if (_uiDocument != null)
             {
-                var r = _uiDocument.rootVisualElement.Q("OverlayOpacitySlider");
-                if (r != null) r.style.display = exists ? DisplayStyle.Flex : DisplayStyle.None;
+                var overlayOpacitySlider = _uiDocument.rootVisualElement.Q("OverlayOpacitySlider");
+                if (overlayOpacitySlider != null) overlayOpacitySlider.style.display = exists ? DisplayStyle.Flex : DisplayStyle.None;
             }
             if (!exists && _isGlobalOverlayActive) ToggleGlobalOverlay(false);
         }

@@ -44,19 +44,19 @@ namespace IxriTor.DOUGA.UI
                     VisualElement current = picked;
                     while (current != null)
                     {
-                        if (current.userData is MediaData cmd_media)
+                        if (current.userData is MediaData rowMedia)
                         {
-                            WriteToLog($"[OnFilesDropped] Found MediaData: {cmd_media.FileName} ({cmd_media.Type})");
+                            WriteToLog($"[OnFilesDropped] Found MediaData: {rowMedia.FileName} ({rowMedia.Type})");
                             // Dropping onto a folder row imports into that folder. Dropping onto a
                             // file row imports into the folder that holds the file.
-                            if (cmd_media.Type == MediaType.Folder)
+                            if (rowMedia.Type == MediaType.Folder)
                             {
-                                targetDir = cmd_media.FilePath;
+                                targetDir = rowMedia.FilePath;
                                 break;
                             }
                             else
                             {
-                                targetDir = System.IO.Path.GetDirectoryName(cmd_media.FilePath);
+                                targetDir = System.IO.Path.GetDirectoryName(rowMedia.FilePath);
                                 break;
                             }
                         }
@@ -787,9 +787,9 @@ namespace IxriTor.DOUGA.UI
             if (button == null) return;
             // 現在の言語コードを表示
             string langCode = (LocalizationManager.CurrentLanguage == LangCode.JP) ? "JP" : "EN";
-            string newLabel = (LocalizationManager.CurrentLanguage == LangCode.JP) ? "EN" : "JP";
+            string nextLangCode = (LocalizationManager.CurrentLanguage == LangCode.JP) ? "EN" : "JP";
             // Shows the current language and the one a click switches to, for example "JP → EN".
-            button.text = $"{langCode} → {newLabel}";
+            button.text = $"{langCode} → {nextLangCode}";
         }
     }
 }

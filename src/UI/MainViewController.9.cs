@@ -505,8 +505,8 @@ namespace IxriTor.DOUGA.UI
             if (_fileTreeView != null)
             {
                 if (_fileTreeView == focusedElement) return true;
-                var fileTreeElement = focusedElement as VisualElement;
-                if (fileTreeElement != null && _fileTreeView.Contains(fileTreeElement))
+                var focusedVisualElement = focusedElement as VisualElement;
+                if (focusedVisualElement != null && _fileTreeView.Contains(focusedVisualElement))
                 {
                     return true;
                 }

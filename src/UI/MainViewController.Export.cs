@@ -81,8 +81,8 @@ namespace IxriTor.DOUGA.UI
             if (_exportDialog != null)
             {
                 string key = _selectedMedia.Type == MediaType.Audio ? "Dialog_Recording" : "Dialog_Exporting";
-                string defaultJp = _selectedMedia.Type == MediaType.Audio ? "Recording Audio..." : "Exporting...";
-                _exportDialog.Show(LocalizationManager.Get(key, defaultJp), () =>
+                string defaultText = _selectedMedia.Type == MediaType.Audio ? "Recording Audio..." : "Exporting...";
+                _exportDialog.Show(LocalizationManager.Get(key, defaultText), () =>
                 {
                    if (_cancellationTokenSource != null) _cancellationTokenSource.Cancel();
                 });

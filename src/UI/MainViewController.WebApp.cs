@@ -31,7 +31,7 @@ namespace IxriTor.DOUGA.UI
             string samplePath = Path.Combine(Application.dataPath, "IxriTor/ExportSample");
 
             // Auto-Setup Logic
-            // 探索: AppWeb が無い場合、ExportSample からの「初回セットアップ」を試行する
+            // AppWeb が無い場合、ExportSample からの「初回セットアップ」を試行する
             if (!Directory.Exists(templatePath))
             {
                 if (Directory.Exists(samplePath))
@@ -48,13 +48,13 @@ namespace IxriTor.DOUGA.UI
             }
 
             // 1. Scan Categories Logic
-            // 計画: 子フォルダを再帰的に探索し、動画が見つかったフォルダを1つのカテゴリとして扱う
+            // 子フォルダを再帰的に探索し、動画が見つかったフォルダを1つのカテゴリとして扱う
             string sourceRoot = folder.FilePath;
             var categories = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
 
             // Root files (optional)
             var rootFiles = Directory.GetFiles(sourceRoot, "*.*")
-                .Where(f => IsVideoFile(f))
+                .Where(f => IsWebAppMediaFile(f))
                 .ToList();
             if (rootFiles.Count > 0)
             {
@@ -409,7 +409,7 @@ namespace IxriTor.DOUGA.UI
             }
         }
 
-        private bool IsVideoFile(string path)
+        private bool IsWebAppMediaFile(string path)
         {
             string ext = Path.GetExtension(path).ToLower();
             return ext == ".mp4" || ext == ".mov" || ext == ".avi" || ext == ".webm" || ext == ".jpg" || ext == ".jpeg" || ext == ".png";
@@ -519,7 +519,7 @@ namespace IxriTor.DOUGA.UI
 
                 // 1. Check CURRENT folder for videos
                 var videos = Directory.GetFiles(currentDir, "*.*")
-                            .Where(f => IsVideoFile(f))
+                            .Where(f => IsWebAppMediaFile(f))
                             .ToList();
                 
                 if (videos.Count > 0)

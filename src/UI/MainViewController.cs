@@ -344,7 +344,7 @@ namespace IxriTor.DOUGA.UI
                     _bookmarkButton.style.unityBackgroundImageTintColor = new StyleColor(Color.white);
                     // The icon replaces the label, so any text is cleared to keep it from drawing
                     // over the image.
-                    _bookmarkButton.text = ""; // Clear text as per reference
+                    _bookmarkButton.text = ""; // Clear text
                 }
                 else 
                 {
@@ -364,7 +364,7 @@ namespace IxriTor.DOUGA.UI
                 {
                     _bookmarkButton.style.backgroundImage = new StyleBackground(_viewConfig.BookmarkOffIcon);
                     _bookmarkButton.style.unityBackgroundImageTintColor = new StyleColor(Color.white);
-                    _bookmarkButton.text = ""; // Clear text as per reference
+                    _bookmarkButton.text = ""; // Clear text
                 }
                 else
                 {
